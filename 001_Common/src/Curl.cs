@@ -1,0 +1,172 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Runtime.CompilerServices;
+using Strings;
+
+namespace Common
+{
+	public static  class Curl
+	{
+		private static string curlPath;
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public static void DownFile(string Url, string FilePath, bool Gzip = false)
+		{
+			Process process = new Process();
+			process.StartInfo.FileName = curlPath;
+			process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(222), Gzip ? StringTable.D5fInpAaBm(268) : "", EscapeQuotes(FilePath), EscapeQuotes(Url));
+			process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			process.Start();
+			process.WaitForExit();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public static bool DownFile(string Url, string FilePath, long[] Range, int _av, double _p, int _type,  string newCurlPath = "")
+		{
+			int num = 0;
+			int num2 = (int)PubliConfig.DLength * 30 * 1000;
+			Log(string.Format(StringTable.D5fInpAaBm(298), num2 / 1000), _av, _p, _type);
+			while (num <= 100)
+			{
+				try
+				{
+					FileInfo fileInfo = new FileInfo(FilePath);
+					if (fileInfo.Exists && fileInfo.Length - 1 == Range[1] - Range[0])
+					{
+						Log(StringTable.D5fInpAaBm(354), _av, _p, _type);
+						return true;
+					}
+					Process process = new Process();
+					process.StartInfo.FileName = File.Exists(newCurlPath) ? newCurlPath : curlPath;
+					process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(408), new object[]
+					{
+						EscapeQuotes(FilePath),
+						Range[0],
+						Range[1],
+						EscapeQuotes(Url)
+					});
+					process.StartInfo.CreateNoWindow = false;
+					process.StartInfo.UseShellExecute = true;
+					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+					process.Start();
+					Log(string.Format(StringTable.D5fInpAaBm(764), process.StartInfo.Arguments), _av, _p, _type);
+					if (!process.WaitForExit(num2))
+					{
+						Log(string.Format(StringTable.D5fInpAaBm(808), num + 1), _av, _p, _type);
+						process.Close();
+						num++;
+					}
+					try
+					{
+						process.Kill();
+					}
+					catch
+					{
+					}
+					fileInfo = new FileInfo(FilePath);
+					if (fileInfo.Length - 1 != Range[1] - Range[0])
+					{
+						DownloadRange(Url, Range, FilePath, num2, _av, _p, _type);
+						fileInfo = new FileInfo(FilePath);
+						if (fileInfo.Length - 1 != Range[1] - Range[0])
+						{
+							if (num >= 3 && PubliConfig.ForcedEnabled)
+							{
+								FileInfo[] files = new FileInfo(FilePath).Directory.GetFiles();
+								foreach (FileInfo fileInfo2 in files)
+								{
+									if (fileInfo2.Name.StartsWith(string.Format(StringTable.D5fInpAaBm(862), _av, _p, _type)) && fileInfo2.Length == Range[1] - Range[0])
+									{
+										try
+										{
+											fileInfo.Delete();
+											fileInfo2.CopyTo(FilePath);
+										}
+										catch
+										{
+											throw new Exception(StringTable.D5fInpAaBm(888));
+										}
+									}
+								}
+							}
+							Log(string.Format(StringTable.D5fInpAaBm(904), num + 1), _av, _p, _type);
+							num++;
+						}
+						else
+						{
+							return true;
+						}
+					}
+					else
+					{
+						return true;
+					}
+				}
+				catch (Exception arg)
+				{
+					Log(string.Format(StringTable.D5fInpAaBm(996), arg.ToString(), num + 1), _av, _p, _type);
+					num++;
+				}
+			}
+			Log(string.Format(StringTable.D5fInpAaBm(1058), FilePath), _av, _p, _type);
+			return false;
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void DownloadRange(string Url, long[] Range, string FilePath, int time, int _av, double _p, int _type)
+		{
+			try
+			{
+				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(Url);
+				httpWebRequest.Method = StringTable.D5fInpAaBm(1110);
+				httpWebRequest.Referer = StringTable.D5fInpAaBm(1120);
+				httpWebRequest.Accept = StringTable.D5fInpAaBm(1170);
+				httpWebRequest.ReadWriteTimeout = time;
+				httpWebRequest.Headers.Set(StringTable.D5fInpAaBm(1176), StringTable.D5fInpAaBm(1210));
+				httpWebRequest.UserAgent = StringTable.D5fInpAaBm(1224);
+				httpWebRequest.CookieContainer = new CookieContainer();
+				httpWebRequest.AddRange(Range[0], Range[1]);
+				using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
+				{
+					using (Stream responseStream = httpWebResponse.GetResponseStream())
+					{
+						int num = 1024;
+						byte[] array = new byte[num];
+						int num2 = responseStream.Read(array, 0, num);
+						using (FileStream fileStream = new FileStream(FilePath, FileMode.Create))
+						{
+							while (num2 > 0)
+							{
+								fileStream.Write(array, 0, num2);
+								num2 = responseStream.Read(array, 0, num);
+							}
+						}
+					}
+					httpWebRequest.Abort();
+				}
+			}
+			catch (Exception arg)
+			{
+				Log(string.Format(StringTable.D5fInpAaBm(1452), arg.ToString()), _av, _p, _type);
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void Log(string str, int _av, double _p, int _type)
+		{
+			NewC.SetLog(_av, _p, _type, str);
+		}
+
+		private static string EscapeQuotes(string value)
+		{
+			return value == null ? null : value.Replace("\"", "%22");
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		static Curl()
+		{
+			curlPath =  PubliConfig.CurlPath;
+		}
+	}
+}

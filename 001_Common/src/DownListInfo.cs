@@ -1,0 +1,103 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Text;
+using Mode;
+
+namespace Common
+{
+	public static  class DownListInfo
+	{
+		public static bool Start;
+		private static object syncRoot;
+		private static List<JJ_DownInfo> downInfos;
+		public static List<JJ_DownInfo> downListInfo
+		{
+			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+			get
+			{
+				if (downInfos.Count == 0)
+				{
+					Load();
+				}
+				return downInfos;
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void Load()
+		{
+			try
+			{
+				if (File.Exists(PubliConfig.DownInfoPath))
+				{
+					downInfos = JsonToDictionary.JSONToObject<List<JJ_DownInfo>>(File.ReadAllText(PubliConfig.DownInfoPath, Encoding.UTF8));
+				}
+			}
+			catch
+			{
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public static void Set(JJ_DownInfo Info)
+		{
+			if (!Start)
+			{
+				return;
+			}
+			lock (syncRoot)
+			{
+				int num = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
+				if (num >= 0)
+				{
+					downInfos[num] = Info;
+				}
+				else
+				{
+					downInfos.Add(Info);
+				}
+			}
+			Save();
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		public static void Del(JJ_DownInfo Info)
+		{
+			if (!Start)
+			{
+				return;
+			}
+			lock (syncRoot)
+			{
+				int num = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
+				if (num >= 0)
+				{
+					downInfos.RemoveAt(num);
+					Save();
+				}
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		private static void Save()
+		{
+			try
+			{
+				string contents =  JsonToDictionary.ObjectToJSON(downInfos);
+				File.WriteAllText(PubliConfig.DownInfoPath, contents, Encoding.UTF8);
+			}
+			catch
+			{
+			}
+		}
+
+		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+		static DownListInfo()
+		{
+			Start = false;
+			syncRoot = new object();
+			downInfos = new List<JJ_DownInfo>();
+		}
+	}
+}
