@@ -355,8 +355,8 @@ namespace Control
                 isWait = true;
                 return;
             }
-            // This increase is matched by the finally block in DownAV or by NeedPause. DownMp3 has
-            // no such decrease on the direct-MP3 path.
+            // This increase is matched by the finally block in DownAV, by NeedPause, or at the end
+            // of DownMp3's direct-MP3 path.
             Common.PubliConfig.NowTask++;
             isPause = false;
             isWait = false;
@@ -465,7 +465,7 @@ namespace Control
                     if (!isPause)
                     {
                         ChangeStatus("自动合并中.....");
-                        Common.Cffmpeg.MerGer(bf.ToString(), OutPath, size);
+                        Common.Cffmpeg.MergeFiles(bf.ToString(), OutPath, size);
                         ChangeStatus("下载弹幕");
                         DownXmlBarrage(SI.Cid, OutPath);
                         isComplete = true;
@@ -526,6 +526,8 @@ namespace Control
                 //下载完成后将播放路径替换为音频文件地址
                 _OutPath = outpath;
                 ChangeStatus("下载封面");
+                if (Common.PubliConfig.NowTask > 0)
+                    Common.PubliConfig.NowTask--;
             }
             else
             {

@@ -167,7 +167,7 @@ namespace Control
                         }
                     }
                 }
-                foreach (System.Windows.Forms.Control Item in Parent.Parent.Parent.Parent.Controls.Find("FlowLayout_Success", true)[0].Controls)
+                foreach (System.Windows.Forms.Control Item in Parent.Parent.Parent.Parent.Controls.Find("DownloadOkPan", true)[0].Controls)
                 {
 
                     if (Item.GetType() == typeof(Download))
@@ -184,7 +184,7 @@ namespace Control
                 // Tag set here.
                 MyUcDown = new Download();
                 MyUcDown.Size = new Size(1053, 100);
-                (MyUcDown.Controls.Find("Image", true)[0] as DSkinPictureBox).Image = Image;
+                (MyUcDown.Controls.Find("pic", true)[0] as DSkinPictureBox).Image = Image;
                 MyUcDown.Controls.Find("Name", true)[0].Text = string.Format("{0} - {1}", MyPInfo.Name, MyPInfo.PName);
                 MyUcDown.Tag = MyPInfo;
 
@@ -393,7 +393,7 @@ namespace Control
             }
             // Tag must be a BilibiliPInfo at this point; if the lookup above failed, this throws
             // on the worker thread, because this method has no catch.
-            var MyMp3 = Dal.JJ.GetMp3Url((Tag as Mode.BilibiliPInfo).Cid);
+            var MyMp3 = Dal.Mp3Service.GetMp3Url((Tag as Mode.BilibiliPInfo).Cid);
             (Tag as Mode.BilibiliPInfo).Mp3Url = MyMp3.Data.ToString();
             // IsMp4 is always true here, whatever value sits at index 1 of the list.
             UiUpdateHandler b = () => XmlClick(sender, true, type, image);
