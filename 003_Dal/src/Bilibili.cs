@@ -25,7 +25,9 @@ public static BilibiliVideo GetVideoInfo(int Av, int Page = 1)
             // ts is the current Unix time. The sign is the lowercase MD5 of this exact parameter
             // string plus the secret, so any change to the string must happen before signing.
             string Parame = string.Format("actionKey=appkey&appkey=YOUR_APP_KEY&build=3510&device=android&mobi_app=android&platform=android&szlm|q~_|##tlsc^lij]j^nlrc^co&plat=0&type=json&=&aid={0}&mid=0&otype=json&p={2}&platform=android&quality=1&ts={1}", Av, NewC.ConvertDateTimeInt(DateTime.Now), Page);
-            string Url = string.Format("https://api.bilibili.com/playurl?{0}&sign={1}", Parame, NewC.Get_MD5(Parame + "YOUR_APP_SECRET", false).ToLower());
+            // '#' would start the address's fragment and cut aid, p, ts and sign off the query, so
+            // it is escaped in the address only; the server reads the query unescaped.
+            string Url = string.Format("https://api.bilibili.com/playurl?{0}&sign={1}", Parame.Replace("#", "%23"), NewC.Get_MD5(Parame + "YOUR_APP_SECRET", false).ToLower());
 
             string VienInfoStr = NewC.GET_HTTP(Url);
             // An empty body or any of these error markers counts as an app interface failure. App

@@ -18,10 +18,10 @@ namespace Dal
             try
             {
                 long TimeStap = Common.NewC.ConvertDateTimeInt(DateTime.Now);
-                // The signed string lists parameters in alphabetical order with the secret
-                // appended; the request below sends them in another order, which is fine because
-                // only the signed text must be sorted.
-                string sign = Common.NewC.Get_MD5(string.Format("appkey={0}&cid={1}&otype=json&platform=android&quality=1&qn=116&type=1&ts={2}{3}", Common.PubliConfig.AppID, Cid, TimeStap, Common.PubliConfig.SK), false);
+                // The signed string lists the parameters sorted by name with the secret appended;
+                // the request below sends them in another order, which is fine because only the
+                // signed text must be sorted.
+                string sign = Common.NewC.Get_MD5(string.Format("appkey={0}&cid={1}&otype=json&platform=android&qn=116&quality=1&ts={2}&type=1{3}", Common.PubliConfig.AppID, Cid, TimeStap, Common.PubliConfig.SK), false);
                 string Url = string.Format("https://api.bilibili.com/x/player/playurl?appkey={0}&cid={1}&type=1&otype=json&platform=android&qn=116&quality=1&ts={2}&sign={3}", Common.PubliConfig.AppID, Cid, TimeStap, sign);
                 string json = Common.NewC.GET_HTTP(Url, "", false);
                 Dictionary<string, object> jsonData = Common.JsonToDictionary.JSONToObject<Dictionary<string, object>>(json);
