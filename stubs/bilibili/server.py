@@ -105,10 +105,10 @@ def app_playurl(h, method, q, raw, form, cookies):
 
 def web_playurl(h, method, q, raw, form, cookies):
     video = VIDEOS.get(q.get('cid', ''))
-    if video is None:
-        return h.reply('<p>啥都木有</p>', 404, 'text/html; charset=utf-8')
-    if 'moved' in video:
+    if 'moved' in (video or {}):
         return h.reply('<p>av%d不存在于此</p>' % video['moved'], kind='text/html; charset=utf-8')
+    if 'cid' not in (video or {}):
+        return h.reply('<p>啥都木有</p>', 404, 'text/html; charset=utf-8')
     e = html.escape
     h.reply('<h1 title="%s">%s</h1>\n<meta name="description" content="视频播放页面-%s" />\n'
             '<span class="desc-info-text" title="%s" >\n<span><a href="//space.bilibili.com/%d">%s</a></span>\n'
