@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
@@ -15,11 +16,22 @@ public class CommonTests
         return new JJ_DownInfo { Name = "n" + cid, SubText = text, Pinfo = new BilibiliPInfo { Av = 1, Cid = cid, P = 1, Name = "n", PName = "p" } };
     }
 
+    /// <summary>
+    /// Empties the saved download list and points it at a new file that holds these tasks.
+    /// </summary>
+    internal static void SaveDownList(List<JJ_DownInfo> tasks)
+    {
+        DownListInfo.Start = true;
+        DownListInfo.downListInfo.ToList().ForEach(DownListInfo.Del);
+        DownListInfo.Start = false;
+        PubliConfig.DownInfoPath = Path.GetTempFileName();
+        File.WriteAllText(PubliConfig.DownInfoPath, JsonToDictionary.ObjectToJSON(tasks));
+    }
+
     [Fact]
     public void DownListInfoKeepsReplacesAndDeletesTasksAcrossAReload()
     {
-        PubliConfig.DownInfoPath = Path.GetTempFileName();
-        File.WriteAllText(PubliConfig.DownInfoPath, JsonToDictionary.ObjectToJSON(new List<JJ_DownInfo> { Task(1, "a"), Task(2, "b") }));
+        SaveDownList(new List<JJ_DownInfo> { Task(1, "a"), Task(2, "b") });
         Assert.Equal(2, DownListInfo.downListInfo.Count);
         DownListInfo.Start = true;
         DownListInfo.Set(Task(1, "a2"));
@@ -29,8 +41,6 @@ public class CommonTests
         var saved = JsonToDictionary.JSONToObject<List<JJ_DownInfo>>(File.ReadAllText(PubliConfig.DownInfoPath));
         Assert.Equal(new[] { "a2", "c" }, saved.ConvertAll(d => d.SubText));
         Assert.Equal(3, saved[1].Pinfo.Cid);
-        DownListInfo.Del(Task(1, ""));
-        DownListInfo.Del(Task(3, ""));
     }
 
     const string PrivateKey = "<RSAKeyValue><Modulus>zx30AI/Ds5rCz9YfiD5nJalBSiF1AkytW8DsGKPaX2sHQ3lo+TA/pYgoPcnO7JOrnJuGJ3RYEICZd3XTebHQPlIredtMZAnbC+a58+eC3gJ2BpAG8kbI5omp7DmFrE/YLqhlc4gKITNLiaF4NGq8eMb2g0c79GN6IXepx2sj5wk=</Modulus><Exponent>AQAB</Exponent><P>7iGSsCqtLJItPnaRR596L5EmsBfC+wMCDv7+r1Lu6EdLxYqHcjfPnM+1RS7hzz8ancagM4wEbjsaNj4fCWLp4w==</P><Q>3qiboGVtlJD5S16PNsjszpZn6EDVhHTy1Bb6T87k0Qjj52uTGz7dAhFZpyjCSyoukbmA091niiUREyvlDCHvIw==</Q><DP>M8VIxtQAYjhFbdcJLrEVN1IvPwlrcnbs86WsaSF2nzkg2AmN+N75W/YsSqYuoYfumW6dVZeTPwPKZxCKXtgKUQ==</DP><DQ>HPW5KCeJFSW2BwOJhQqlIkmVwjOMkenUG5nRfMfgIwARBGyNeaG3hSlUi9VVUAlwfSuvgd7uNJ2VlvTCmc1gGQ==</DQ><InverseQ>t9KrcLtATKlVoZr2axGHQjP5Y1cZUfsiHT8X0p4EjoZC7PwfNwqSIuXJ/4sQhvvTJyKioIth4KOwYgL9yC9QbQ==</InverseQ><D>r9vA+FEZXADF9O7cazSBJEsoMqdh0IgGkmemj+1gV7BqxHHsHdlH0Wdgs8YMundQOXMcX5e7xpdKt1IGM8g1BY5C5H9yC8+AxXEwogkV/YRclCRrl7NTGTvVV6p2aMq3wlr/Wk+4sD3sgzAT7DUnzLsQO6/xNP+rVYpDfbnPiXk=</D></RSAKeyValue>";

@@ -127,9 +127,10 @@ namespace Control
             var OldText = sender.Text;
             try
             {
-                // While the label reads "下载Xml" or "正在下载Xml", the click only switches the tab
-                // control five parents up to page 1 and queues nothing.
-                if (sender.Text == "下载Xml" || sender.Text == "正在下载Xml")
+                // Once the label reads "下载Xml" (queued), the click only switches the tab control
+                // five parents up to page 1 and queues nothing. "正在下载Xml" is the text the click
+                // handlers set before they get here, so it goes on to queue.
+                if (sender.Text == "下载Xml")
                 {
                     (sender.Parent.Parent.Parent.Parent.Parent as DSkinTabControl).SelectedIndex = 1;
                     return;
