@@ -102,6 +102,24 @@ public class WindowTests
     }
 
     [Fact]
+    public void TimerStartsARowThatWaitsForASlot()
+    {
+        using (var form = Open())
+        {
+            var part = LookUp(form, "10002");
+            int max = PubliConfig.MaxTask;
+            PubliConfig.MaxTask = 0;
+            part.PerformClick("SmallDanmakuXml");
+            var downloading = Find(form, "FlowLayout_Downloing");
+            WaitFor(() => downloading.Controls.Count == 1);
+            var row = (Download)downloading.Controls[0];
+            Assert.True(row.isWait);
+            PubliConfig.MaxTask = max;
+            WaitFor(() => !row.isWait);
+        }
+    }
+
+    [Fact]
     public void SavedRowsComeBackOnStart()
     {
         var pinfo = new BilibiliPInfo { Av = 10001, Cid = 50001, P = 1, Name = "第一个视频", PName = "", IsMp4 = true, Type = 1 };

@@ -685,8 +685,8 @@ namespace Control
                     }));
 
                     // Returning here leaves the file partly written; Start later builds a fresh
-                    // MultiThreadDownload over the same path, and the shown code does not show
-                    // whether it picks up from the partial data.
+                    // MultiThreadDownload over the same path, which keeps the parts that are
+                    // complete (Curl skips them) and fetches the rest again.
                     return 0;
                 }
 
