@@ -41,7 +41,7 @@ namespace Common
         {
             get
             {
-                if (IsComplete && File.Exists(FilePath)) return new FileInfo(FilePath).Length;
+                if (IsComplete && !Error && File.Exists(FilePath)) return new FileInfo(FilePath).Length;
                 return PartPaths().Where(File.Exists).Sum(p => new FileInfo(p).Length);
             }
         }

@@ -39,7 +39,6 @@ def by_cid(cid):
 
 class Handler(BaseHTTPRequestHandler):
     protocol_version = 'HTTP/1.1'
-    tls = None
 
     def log_message(self, fmt, *args):
         sys.stderr.write('%s %s\n' % (self.requestline, args[1] if len(args) > 1 else ''))
@@ -49,9 +48,7 @@ class Handler(BaseHTTPRequestHandler):
         self.end_headers()
         self.close_connection = True
         conn = self.server.tls.wrap_socket(self.connection, server_side=True)
-        inner = Handler.__new__(Handler)
-        inner.tls = True
-        BaseHTTPRequestHandler.__init__(inner, conn, self.client_address, self.server)
+        Handler(conn, self.client_address, self.server)
 
     def do_HEAD(self):
         self.route('HEAD')
