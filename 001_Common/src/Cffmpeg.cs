@@ -13,6 +13,7 @@ namespace Common
 		public static bool MergeFiles(string Files, string ToFilesPath, long FileLength)
 		{
 			string text = PubliConfig.TempDir + StringTable.D5fInpAaBm(50) + new Random().NextDouble().ToString() + StringTable.D5fInpAaBm(70);
+			string text2 = "";
 			try
 			{
 				int num = 60000;
@@ -28,7 +29,7 @@ namespace Common
 				{
 					num = 100000;
 				}
-				string text2;
+				int tries = 0;
 				Process process;
 				while (true)
 				{
@@ -57,13 +58,19 @@ namespace Common
 					try
 					{
 						File.Delete(text);
+						File.Delete(text2);
 					}
 					catch
 					{
 					}
+					if (++tries >= 3)
+					{
+						return false;
+					}
 				}
+				int exitCode = process.ExitCode;
 				process.Close();
-				return true;
+				return exitCode == 0;
 			}
 			catch
 			{
@@ -76,6 +83,10 @@ namespace Common
 					if (File.Exists(text))
 					{
 						File.Delete(text);
+					}
+					if (File.Exists(text2))
+					{
+						File.Delete(text2);
 					}
 				}
 				catch
@@ -102,6 +113,7 @@ namespace Common
 			}
 			try
 			{
+				int tries = 0;
 				Process process;
 				string text;
 				while (true)
@@ -123,7 +135,19 @@ namespace Common
 					}
 					num += 600;
 					KillProcessByName(text.Replace(StringTable.D5fInpAaBm(70), ""));
+					try
+					{
+						File.Delete(text);
+					}
+					catch
+					{
+					}
+					if (++tries >= 3)
+					{
+						return false;
+					}
 				}
+				int exitCode = process.ExitCode;
 				process.Close();
 				try
 				{
@@ -132,7 +156,7 @@ namespace Common
 				catch
 				{
 				}
-				return true;
+				return exitCode == 0;
 			}
 			catch
 			{

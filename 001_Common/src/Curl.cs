@@ -19,6 +19,7 @@ namespace Common
 			process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 			process.Start();
 			process.WaitForExit();
+			process.Close();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
@@ -54,7 +55,6 @@ namespace Common
 					if (!process.WaitForExit(num2))
 					{
 						Log(string.Format(StringTable.D5fInpAaBm(808), num + 1), _av, _p, _type);
-						process.Close();
 						num++;
 					}
 					try
@@ -64,6 +64,7 @@ namespace Common
 					catch
 					{
 					}
+					process.Close();
 					fileInfo = new FileInfo(FilePath);
 					if (fileInfo.Length - 1 != Range[1] - Range[0])
 					{
@@ -76,7 +77,7 @@ namespace Common
 								FileInfo[] files = new FileInfo(FilePath).Directory.GetFiles();
 								foreach (FileInfo fileInfo2 in files)
 								{
-									if (fileInfo2.Name.StartsWith(string.Format(StringTable.D5fInpAaBm(862), _av, _p, _type)) && fileInfo2.Length == Range[1] - Range[0])
+									if (fileInfo2.Name.StartsWith(string.Format(StringTable.D5fInpAaBm(862), _av, _p, _type)) && fileInfo2.Length - 1 == Range[1] - Range[0])
 									{
 										try
 										{

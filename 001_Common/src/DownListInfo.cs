@@ -57,8 +57,8 @@ namespace Common
 				{
 					downInfos.Add(Info);
 				}
+				Save();
 			}
-			Save();
 		}
 
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
