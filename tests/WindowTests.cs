@@ -81,6 +81,8 @@ public class WindowTests
             var row = (Download)Assert.Single(downloading.Controls.OfType<Download>());
             Assert.Equal(1, ((BilibiliPInfo)row.Tag).Type);
             Assert.True(((BilibiliPInfo)row.Tag).IsMp4);
+            // The play address is a hidden string: the row shows the error and gives its slot back.
+            WaitFor(() => Find(row, "status").Text == "加载失败" && row.DownInfo.isError && PubliConfig.NowTask == 0);
         }
     }
 
@@ -98,6 +100,25 @@ public class WindowTests
             Assert.Equal("https://upos.bilibili.com/audio/50001.m4a", ((BilibiliPInfo)row.Tag).Mp3Url);
             // curl's arguments are hidden strings, so the download fails and the slot comes back.
             WaitFor(() => row.DownInfo.isError && PubliConfig.NowTask == 0);
+            Assert.Equal("加载失败", Find(row, "status").Text);
+        }
+    }
+
+    [Fact]
+    public void SrtOnAnEpisodeWithoutANumberTakesItsPage()
+    {
+        using (var form = Open())
+        {
+            var episode = new Dictionary<string, object> { { Constant.Aid, 10001 }, { Constant.Av, 1 }, { Constant.Pname, "第1话" } };
+            typeof(Main.MainForm).GetMethod("ShowParts", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(form, new object[] { "番剧", new[] { Tuple.Create((object)episode, "第1话") } });
+            var downloading = Find(form, "FlowLayout_Downloing");
+            Click(Find(Find(form, "Parts").Controls[0], "BtnSrt"));
+            WaitFor(() => downloading.Controls.Count == 1);
+            var pinfo = (BilibiliPInfo)downloading.Controls[0].Tag;
+            Assert.Equal(50001, pinfo.Cid);
+            Assert.Equal(1, pinfo.P);
+            Assert.Equal("第1话", pinfo.PName);
         }
     }
 

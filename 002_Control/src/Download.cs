@@ -217,13 +217,7 @@ namespace Control
             if (downPause) return;
             if (MessageBox.Show("是否将下载任务下载在第一位？", "下载任务", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) != DialogResult.OK)
                 return;
-            // Only a task that is actually running holds a slot in NowTask. A waiting or paused
-            // one must not decrease it again.
-            if (!isWait && !isPause)
-            {
-                if (Common.PubliConfig.NowTask > 0)
-                    Common.PubliConfig.NowTask--;
-            }
+            // A running task's worker sees isPause and gives its NowTask slot back itself.
             (sender as DSkinPictureBox).Visible = false;
             isPause = true;
             isWait = false;
@@ -321,8 +315,8 @@ namespace Control
         public void Start()
         {
             // A task that failed earlier may also have been marked complete, so clearing
-            // isComplete here lets Retry download it again.
-            if (isError) isComplete = false;
+            // isComplete here lets Retry download it again; the retry is no longer in error.
+            if (isError) isComplete = isError = false;
             // A finished video only goes back to the completed look. The exception is getAudio, a
             // video that was downloaded only to be converted to audio, which still has to run.
             if (isComplete && !getAudio)
@@ -355,8 +349,8 @@ namespace Control
                 isWait = true;
                 return;
             }
-            // This increase is matched by the finally block in DownAV, by NeedPause, or at the end
-            // of DownMp3's direct-MP3 path.
+            // This increase is matched by the finally block in DownAV or at the end of DownMp3's
+            // direct-MP3 path.
             Common.PubliConfig.NowTask++;
             isPause = false;
             isWait = false;
@@ -424,10 +418,8 @@ namespace Control
                 NowDowning("开始加载视频");
                 Mode.BilibiliPInfo SI = st as Mode.BilibiliPInfo;
                 Mode.bilibiliDownInfo Infos = Dal.Bilibili.GetDownInfo(SI.Cid, SI.IsMp4);
-                // No URL was found. NeedPause stops the task and decreases NowTask, but this
-                // method keeps running. With zero segments neither branch below runs, and finally
-                // decreases NowTask a second time; the check for a value above 0 only stops it
-                // going negative.
+                // No URL was found. NeedPause stops the task and shows the error; with zero
+                // segments neither branch below runs, and finally gives the NowTask slot back.
                 if (Infos.Durls.Count == 0)
                 {
                     NowDowning("未解析到视频链接");
@@ -465,7 +457,7 @@ namespace Control
                     if (!isPause)
                     {
                         ChangeStatus("自动合并中.....");
-                        Common.Cffmpeg.MergeFiles(bf.ToString(), OutPath, size);
+                        if (!Common.Cffmpeg.MergeFiles(bf.ToString(), OutPath, size)) throw new Exception("合并失败");
                         ChangeStatus("下载弹幕");
                         DownXmlBarrage(SI.Cid, OutPath);
                         isComplete = true;
@@ -491,12 +483,20 @@ namespace Control
                 }
 
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // An error stops the task and shows it, as a failed transfer does; the row may
+                // already be gone if it was deleted meanwhile.
+                NowDowning(string.Format("下载出错 : {0}", ex.Message));
+                DownInfo.isError = true;
+                isPause = true;
+                try { DownErrorLoad(); } catch { }
+            }
             finally
             {
-                // The log always says the download is complete, even after a pause or an error,
-                // because finally runs on every path.
-                NowDowning("下载完成");
+                // Every stop (pause, delete or error) leaves isPause set; only a download that ran
+                // to its end is logged as complete.
+                NowDowning(isPause ? "下载未完成" : "下载完成");
                 if (Common.PubliConfig.NowTask > 0)
                     Common.PubliConfig.NowTask--;
             }
@@ -525,7 +525,8 @@ namespace Control
                 long sizei = MultiThreadDown(new string[] { st.Mp3Url }, outpath, st.Cid, 0, 0);
                 //下载完成后将播放路径替换为音频文件地址
                 _OutPath = outpath;
-                ChangeStatus("下载封面");
+                // A failed or paused transfer keeps the status that MultiThreadDown showed.
+                if (!isPause) ChangeStatus("下载封面");
                 if (Common.PubliConfig.NowTask > 0)
                     Common.PubliConfig.NowTask--;
             }
@@ -566,7 +567,15 @@ namespace Control
                 FileInfo fi = new FileInfo(OutPath);
                 string outpath = fi.FullName;
                 outpath = outpath.Replace(fi.Extension, "." + Common.PubliConfig.AudioFormat);
-                Common.Cffmpeg.GetAudio(OutPath, outpath, fi.Length);
+                // A failed conversion keeps the video and leaves the task in error, to be retried.
+                if (!Common.Cffmpeg.GetAudio(OutPath, outpath, fi.Length))
+                {
+                    downPause = false;
+                    DownInfo.isError = true;
+                    isPause = true;
+                    DownErrorLoad();
+                    return;
+                }
                 //删除视频文件
                 try
                 {
@@ -914,12 +923,16 @@ namespace Control
 
         private void label_MouseEnter(object sender, EventArgs e)
         {
+            Font old = (sender as DSkinLabel).Font;
             (sender as DSkinLabel).Font = new Font("宋体", 9, FontStyle.Underline);
+            old.Dispose();
         }
 
         private void label_MouseLeave(object sender, EventArgs e)
         {
+            Font old = (sender as DSkinLabel).Font;
             (sender as DSkinLabel).Font = new Font("宋体", 9);
+            old.Dispose();
         }
         private void Lab_dir_Open(object sender, MouseEventArgs e)
         {
@@ -1060,8 +1073,6 @@ namespace Control
             (Controls.Find("down", true)[0] as DSkinPictureBox).Image = Properties.Resources.shuaxin;
             (Controls.Find("p", true)[0] as DSkinPictureBox).BackColor = Common.PubliConfig.DownloadBackColor_Error;
             DownErrorLoad();
-            if (Common.PubliConfig.NowTask > 0)
-                Common.PubliConfig.NowTask--;
         }
         private void UpdatGridViewList1()
         {

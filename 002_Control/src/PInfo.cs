@@ -351,8 +351,7 @@ namespace Control
             var sender = (e as List<object>)[0];
             var type = (int)(e as List<object>)[2];
             var image = (Image)(e as List<object>)[3];
-            // Same lookup as SmallDanmaku2, except that here PNumber has no fallback: if it fails,
-            // Tag is left as a dictionary.
+            // Same lookup as SmallDanmaku2, with the same fallback for PNumber.
             if (Tag.GetType() != typeof(Mode.BilibiliPInfo))
             {
                 var Aid = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Av]);
@@ -380,12 +379,21 @@ namespace Control
                     Cid = PInfo.DownLoadData[0].Cid;
                 try
                 {
+                    var pp = 1.0;
+                    try
+                    {
+                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.PNumber]);
+                    }
+                    catch
+                    {
+                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Av]);
+                    }
                     var p_1 = new Mode.BilibiliPInfo()
                     {
                         Name = Title,
                         PName = (Tag as Dictionary<string, object>)[Common.Constant.Pname].ToString(),
                         Av = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]),
-                        P = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.PNumber]),
+                        P = pp,
                         Cid = Cid
                     };
                     Tag = p_1;
