@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Net;
 using Common;
 using Dal;
 using Xunit;
@@ -28,6 +31,12 @@ public class SiteTests
         Assert.Equal(30003, video.UPID);
         Assert.Equal("https://i0.hdslb.com/face/30003.jpg", video.UpImage);
         Assert.Equal(50003, Assert.Single(video.DownLoadData).Cid);
+        Assert.Equal(NewC.ConvertDateTimeInt(new DateTime(2019, 9, 9, 9, 9, 9)), video.BilibiliTime);
+
+        // Each part of a listed video is looked up on its own page.
+        var parts = Bilibili.GetVideoInfo(10006).DownLoadData;
+        Assert.Equal(new[] { 50061, 50062 }, parts.Select(p => p.Cid));
+        Assert.Equal(new[] { 1.0, 2.0 }, parts.Select(p => p.P));
 
         var moved = Bilibili.GetVideoInfo(10005);
         Assert.Equal(10003, moved.Av);
@@ -57,6 +66,7 @@ public class SiteTests
         var user = new Dal.bi.User().getUserInfo();
         Assert.Equal("测试用户", user.uName);
         Assert.Equal(12, user.coins);
+        Assert.Equal(-1, user.officialVerify);
         Assert.True(PubliConfig.BilibiliIsLogin);
     }
 
@@ -67,5 +77,17 @@ public class SiteTests
         Assert.Equal(0, audio.Code);
         Assert.Equal(40960, NewC.GetFileLength(audio.Data));
         Assert.NotEqual(0, Mp3Service.GetMp3Url(99999).Code);
+
+        // A site that can't be reached is no success either.
+        IWebProxy proxy = WebRequest.DefaultWebProxy;
+        WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:9");
+        try
+        {
+            Assert.NotEqual(0, Mp3Service.GetMp3Url(50001).Code);
+        }
+        finally
+        {
+            WebRequest.DefaultWebProxy = proxy;
+        }
     }
 }

@@ -52,11 +52,11 @@ public static BilibiliVideo GetVideoInfo(int Av, int Page = 1)
             try
             {
                 // A parse failure while App is still true gets one retry through the web
-                // interface. If App is already false, the failure is swallowed and the empty
-                // BilibiliVideo created above is returned.
+                // interface. If App is already false, the failure reaches the caller.
                 Video = Data.ParseData(VienInfoStr, Av, App);
             }catch
             {
+                if (!App) throw;
                 if (App)//如果为IOS登录尝试方式，转用Web登录方式
                 {
                     App = false;
@@ -87,9 +87,9 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
             Info.CID = CID;
             Info.Durls = new List<DownInfoDurl>();
             string Html = NewC.GET_HTTP(BuildPlayUrl(CID, IsMp4), "", true);
-            // Each durl block becomes one segment. Its url entries are trimmed and kept in the
-            // order they appear.
-            MatchCollection DurlMatch = Regex.Matches(Html, @"<durl>(.*?)</durl>");
+            // Each durl block becomes one segment, with its order, length and size. Its url entries
+            // are trimmed and kept in the order they appear.
+            MatchCollection DurlMatch = Regex.Matches(Html, @"<durl>\s*<order>(\d+)</order>\s*<length>(\d+)</length>\s*<size>(\d+)</size>(.*?)</durl>", RegexOptions.Singleline);
             foreach (Match item in DurlMatch)
             {
                 MatchCollection UrlMach = Regex.Matches(item.ToString(), @"<url>(.*?)</url>");
@@ -126,9 +126,9 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
                 return null;
             }
             // This strips the JSONP wrapper so the body can be read as plain JSON. For example,
-            // "callbackWrapper({...}))" becomes "{...})" after the first replace, and the second
-            // replace turns any "))" into ")".
-            anime = anime.Replace("callbackWrapper(", "").Replace(")" + ")", ")");
+            // "callbackWrapper({...});" becomes "{...}": the closing paren, semicolon and line
+            // breaks after the object are trimmed.
+            anime = anime.Replace("callbackWrapper(", "").TrimEnd(')', ';', ' ', '\r', '\n');
             return (Dictionary<string, object>) ((Dictionary<string, object>) Common.JsonToDictionary.ToDictionaryForJavaScriptSerializer(anime))["result"];
         }
 
@@ -221,7 +221,7 @@ public static int GetAvForMovieID(int MovieID)
         private static string GetMd5Hex(byte[] info)
         {
             string result = "";
-            MD5 _md5 = MD5.Create();
+            using MD5 _md5 = MD5.Create();
 
             byte[] data = _md5.ComputeHash(info);
             for (int i = 0; i < data.Length; i++)

@@ -237,7 +237,7 @@ namespace Dal
                     vInfo.Up = "mobile-api.bilibili.com";
                 // If no pubdate span is found or its text is not a date, the upload time falls
                 // back to now.
-                try { vInfo.BilibiliTime = Common.NewC.ConvertDateTimeInt(Convert.ToDateTime(Regex.Matches(HtmlCode, @"<span id=""pubdate"" datetime=""(?<t>[^<>]+?)""")[0].ToString())); }
+                try { vInfo.BilibiliTime = Common.NewC.ConvertDateTimeInt(Convert.ToDateTime(Regex.Matches(HtmlCode, @"<span id=""pubdate"" datetime=""(?<t>[^<>]+?)""")[0].Groups["t"].Value)); }
                 catch { vInfo.BilibiliTime = Common.NewC.ConvertDateTimeInt(DateTime.Now); }
                 vInfo.LastUpdateTime = Common.NewC.ConvertDateTimeInt(DateTime.Now);
 
@@ -337,9 +337,10 @@ namespace Dal
                 foreach (Match m in mc)
                 {
                     string _title = "";
-                    // Each part passes a URL, so FunGetCid makes one HTTP request per part. If no
-                    // title comes back, the option text is used after ToGB2312.
-                    int _cid = FunGetCid(string.Format("https://www.bilibili.com/video/av{0}/?p=1", m.Groups[1].Value.ToString()), s.Av, out _title);
+                    // Each part passes its own page's URL (this av number, page initIndex), so
+                    // FunGetCid makes one HTTP request per part. If no title comes back, the option
+                    // text is used after ToGB2312.
+                    int _cid = FunGetCid(string.Format("https://www.bilibili.com/video/av{0}/?p={1}", s.Av, initIndex), s.Av, out _title);
                     ResultData.Add(new Mode.BilibiliPInfo()
                     {
                         Av = s.Av,
@@ -417,13 +418,13 @@ namespace Dal
             // caller decides what to clear.
             try
             {
-                System.Net.WebClient wc = new System.Net.WebClient();
+                using System.Net.WebClient wc = new System.Net.WebClient();
                 wc.Encoding = System.Text.Encoding.UTF8;
                 // Sends Referer and Origin headers as if the request came from the uploader's
                 // space page.
                 wc.Headers.Set("Referer", "https://space.bilibili.com/");
                 wc.Headers.Set("Origin", "https://space.bilibili.com");
-                wc.Headers.Set("content-type", "application/json; charset=UTF-8");
+                wc.Headers.Set("content-type", "application/x-www-form-urlencoded; charset=UTF-8");
                 string rev = wc.UploadString("http://api.bilibili.com/x/space/acc/info", "POST", string.Format("mid={0}", VideoInfo.UPID));
                 var rd = Common.JsonToDictionary.JSONToObject<Dictionary<string, object>>(rev);
                 VideoInfo.UpImage = ((Dictionary<string, object>)rd["data"])["face"].ToString();

@@ -27,11 +27,11 @@ namespace Dal
                 Dictionary<string, object> jsonData = Common.JsonToDictionary.JSONToObject<Dictionary<string, object>>(json);
                 return new Mode.ReturnData { Code = Convert.ToInt32(jsonData["code"]), Msg = jsonData["message"].ToString(), Data = jsonData["data"].ToString() };
             }
-            catch
+            catch (Exception ex)
             {
-                // Any failure, including a missing "code", "message" or "data" key, yields Code 0
-                // with empty text.
-                return new Mode.ReturnData { Code = 0, Msg = "", Data = "" };
+                // Any failure, including a missing "code", "message" or "data" key, yields Code -1
+                // (0 is the service's success) with the error as Msg and empty Data.
+                return new Mode.ReturnData { Code = -1, Msg = ex.Message, Data = "" };
             }
         }
     }

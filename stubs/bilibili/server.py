@@ -33,6 +33,9 @@ def png(width, height, rgb):
             + chunk(b'IDAT', zlib.compress(rows)) + chunk(b'IEND', b''))
 
 
+PLAYER = '<iframe src="//player.bilibili.com/player.html?cid=%d" scrolling="no"></iframe>\n'
+
+
 def by_cid(cid):
     return next((v for v in VIDEOS.values() if str(v.get('cid')) == cid), None)
 
@@ -104,15 +107,23 @@ def web_playurl(h, method, q, raw, form, cookies):
     video = VIDEOS.get(q.get('cid', ''))
     if 'moved' in (video or {}):
         return h.reply('<p>av%d不存在于此</p>' % video['moved'], kind='text/html; charset=utf-8')
-    if 'cid' not in (video or {}):
+    if not {'cid', 'parts'} & set(video or {}):
         return h.reply('<p>啥都木有</p>', 404, 'text/html; charset=utf-8')
     e = html.escape
+    # A video of several parts lists them as options; each part's own page gives its cid.
+    player = ''.join('<option data-cid="%d" value="/video/av%s/?p=%d">%s</option>\n' % (
+        part['cid'], q['cid'], i + 1, e(part['part'])) for i, part in enumerate(video['parts'])) \
+        if 'parts' in video else PLAYER % video['cid']
     h.reply('<h1 title="%s">%s</h1>\n<meta name="description" content="视频播放页面-%s" />\n'
             '<span class="desc-info-text" title="%s" >\n<span><a href="//space.bilibili.com/%d">%s</a></span>\n'
-            '<span id="pubdate" datetime="%s"></span>\n'
-            '<iframe src="//player.bilibili.com/player.html?cid=%d" scrolling="no"></iframe>\n' % (
+            '<span id="pubdate" datetime="%s"></span>\n%s' % (
                 e(video['title']), e(video['title']), e(video['description']), e(video['up']),
-                video['mid'], e(video['up']), video['date'], video['cid']), kind='text/html; charset=utf-8')
+                video['mid'], e(video['up']), video['date'], player), kind='text/html; charset=utf-8')
+
+
+def part_page(h, method, q, raw, form, cookies):
+    parts = VIDEOS[urlsplit(h.path).path.split('/')[2][2:]]['parts']
+    h.reply(PLAYER % parts[int(q.get('p') or 1) - 1]['cid'], kind='text/html; charset=utf-8')
 
 
 def space_info(h, method, q, raw, form, cookies):
@@ -154,7 +165,8 @@ def nav(h, method, q, raw, form, cookies):
     h.reply({'code': 0, 'message': '0', 'data': {
         'isLogin': True, 'mid': account['mid'], 'uname': account['uname'], 'money': account['money'],
         'coin': account['coin'], 'face': 'https://i0.hdslb.com/face/%d.jpg' % account['mid'],
-        'level_info': {'current_level': 3}, 'pendant': {'pid': 0}, 'vipType': 0, 'vipStatus': 0, 'official_verify': 0}})
+        'level_info': {'current_level': 3}, 'pendant': {'pid': 0}, 'vipType': 0, 'vipStatus': 0,
+        'official_verify': {'type': -1, 'desc': ''}}})
 
 
 def player_playurl(h, method, q, raw, form, cookies):
@@ -183,6 +195,7 @@ ROUTES = {
     ('api.bilibili.com', '/x/player/playurl'): player_playurl,
 }
 ROUTES.update({('upos.bilibili.com', '/audio/%d.m4a' % v['cid']): audio for v in VIDEOS.values() if 'cid' in v})
+ROUTES.update({('www.bilibili.com', '/video/av%s/' % av): part_page for av, v in VIDEOS.items() if 'parts' in v})
 
 if __name__ == '__main__':
     server = ThreadingHTTPServer(('127.0.0.1', int(sys.argv[1])), Handler)

@@ -75,7 +75,7 @@ namespace Dal.bi
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 Stream s = response.GetResponseStream();
-                Image i = Image.FromStream(s);
+                using Image i = Image.FromStream(s);
                 CCo = request.CookieContainer;//记录cooki
                 return new Bitmap(i);
             }

@@ -44,7 +44,7 @@ namespace Dal.bi
                     userStatus = jsonData["pendant"].ToString(),
                     vipType = Convert.ToInt32(jsonData["vipType"]),
                     vipStatus = Convert.ToInt32(jsonData["vipStatus"]),
-                    officialVerify =Convert.ToInt32(jsonData["official_verify"]),
+                    officialVerify =Convert.ToInt32(jsonData["official_verify"] is Dictionary<string, object> verify ? verify["type"] : jsonData["official_verify"]),
                 };
                 // The shared login flag is set from this call's result, not from the file check in
                 // the constructor.
