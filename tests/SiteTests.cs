@@ -37,6 +37,7 @@ public class SiteTests
         var parts = Bilibili.GetVideoInfo(10006).DownLoadData;
         Assert.Equal(new[] { 50061, 50062 }, parts.Select(p => p.Cid));
         Assert.Equal(new[] { 1.0, 2.0 }, parts.Select(p => p.P));
+        Assert.Equal(new[] { "上集", "下集" }, parts.Select(p => p.PName));
 
         var moved = Bilibili.GetVideoInfo(10005);
         Assert.Equal(10003, moved.Av);

@@ -316,8 +316,8 @@ namespace Dal
 
 
             // With no option list, the page is treated as a single part, P1, whose id and name
-            // come from FunGetCid on the page text itself.
-            mc = Regex.Matches(HtmlCode, @"<option data-cid=""[^""]+?"" value=""[^""]+?""");
+            // come from FunGetCid on the page text itself. An option's text is group 2.
+            mc = Regex.Matches(HtmlCode, @"<option data-cid=""([^""]+?)"" value=""[^""]+?""[^>]*>([^<]*)<");
             if (mc.Count == 0)
             {
                 string _title = "";
