@@ -10,7 +10,6 @@ namespace Common
 	{
 		private static string saltText;
 		private static string passwordText;
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static string Encrypt_AES(string input)
 		{
 			byte[] bytes = Encoding.UTF8.GetBytes(input);
@@ -30,7 +29,6 @@ namespace Common
 			return result;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static string Decrypt_AES(string input)
 		{
 			if (input.Length <= 10)
@@ -55,7 +53,6 @@ namespace Common
 			return result;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static Aes()
 		{
 			saltText = StringTable.D5fInpAaBm(0);

@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Threading;
 using Strings;
 
@@ -9,7 +8,6 @@ namespace Common
 {
 	public static  class Cffmpeg
 	{
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool MergeFiles(string Files, string ToFilesPath, long FileLength)
 		{
 			string text = PubliConfig.TempDir + StringTable.D5fInpAaBm(50) + new Random().NextDouble().ToString() + StringTable.D5fInpAaBm(70);
@@ -95,7 +93,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool GetAudio(string FilesPath, string ToFilesPath, long Mp4FileLength)
 		{
 			int num = 0;
@@ -164,7 +161,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static bool KillProcessByName(string strKill)
 		{
 			try

@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Runtime.CompilerServices;
 using Strings;
 
 namespace Common
@@ -10,7 +9,6 @@ namespace Common
 	public static  class Curl
 	{
 		private static string curlPath;
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void DownFile(string Url, string FilePath, bool Gzip = false)
 		{
 			Process process = new Process();
@@ -22,7 +20,6 @@ namespace Common
 			process.Close();
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static bool DownFile(string Url, string FilePath, long[] Range, int _av, double _p, int _type,  string newCurlPath = "")
 		{
 			int num = 0;
@@ -114,7 +111,6 @@ namespace Common
 			return false;
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void DownloadRange(string Url, long[] Range, string FilePath, int time, int _av, double _p, int _type)
 		{
 			try
@@ -153,7 +149,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void Log(string str, int _av, double _p, int _type)
 		{
 			NewC.SetLog(_av, _p, _type, str);
@@ -164,7 +159,6 @@ namespace Common
 			return value == null ? null : value.Replace("\"", "%22");
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static Curl()
 		{
 			curlPath =  PubliConfig.CurlPath;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 using System.Text;
 using Mode;
 
@@ -13,7 +12,6 @@ namespace Common
 		private static List<JJ_DownInfo> downInfos;
 		public static List<JJ_DownInfo> downListInfo
 		{
-			[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 			get
 			{
 				if (downInfos.Count == 0)
@@ -24,7 +22,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void Load()
 		{
 			try
@@ -39,7 +36,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Set(JJ_DownInfo Info)
 		{
 			if (!Start)
@@ -61,7 +57,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		public static void Del(JJ_DownInfo Info)
 		{
 			if (!Start)
@@ -79,7 +74,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		private static void Save()
 		{
 			try
@@ -92,7 +86,6 @@ namespace Common
 			}
 		}
 
-		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 		static DownListInfo()
 		{
 			Start = false;

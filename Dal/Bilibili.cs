@@ -6,7 +6,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Dal.bi;
-using System.Runtime.CompilerServices;
 using System.Runtime;
 using System.Security.Cryptography;
 using System.Collections;
@@ -17,7 +16,6 @@ namespace Dal
         /// <summary>
         /// 获取视频信息
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
 public static BilibiliVideo GetVideoInfo(int Av, int Page = 1)
         {
             bool App = true;//标记是否使用App接口
@@ -80,7 +78,6 @@ public static BilibiliVideo GetVideoInfo(int Av, int Page = 1)
         /// <summary>
         /// 根据CID和清晰度（1080p,720p，1080p+为TRUE）来获取视频详细信息
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
 public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
         {
             bilibiliDownInfo Info = new bilibiliDownInfo();
@@ -112,7 +109,6 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
         /// <summary>
         /// 获取番剧详细信息
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static Dictionary<string, object> GetBangumiData(int SpID)
         {
             string uRL;
@@ -135,7 +131,6 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
         /// <summary>
         /// 获取动漫下载地址
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
 public static BilibiliSP GetAnimeDownString(int AnimeID)
         {
             try
@@ -166,7 +161,6 @@ public static BilibiliSP GetAnimeDownString(int AnimeID)
         /// <summary>
         /// 获取番剧ID根据主页网址的ID号
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
 public static int GetAvForMovieID(int MovieID)
         {
             string MovieHtml;
@@ -188,7 +182,6 @@ public static int GetAvForMovieID(int MovieID)
         /// <summary>
         /// 生成带签名的视频地址请求网址
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string BuildPlayUrl(int CID, bool IsMp4 = true)
          {
              string IOSAppKey = StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1540);
@@ -217,7 +210,6 @@ public static int GetAvForMovieID(int MovieID)
         /// <summary>
         /// 抄写的MD5方法例子
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetMd5Hex(byte[] info)
         {
             string result = "";
@@ -237,7 +229,6 @@ public static int GetAvForMovieID(int MovieID)
         /// <param name="Username">用户名</param>
         /// <param name="Password">密码</param>
         /// <param name="Code">验证码</param>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public static string Login(string Username, string Password, string Code)
         {
             // The result of the login module is not passed back. This method always returns an

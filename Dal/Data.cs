@@ -18,7 +18,6 @@ namespace Dal
         /// <param name="HtmlCode"></param>
         /// <param name="Av"></param>
         /// <returns>返回的Title已解码</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static Mode.BilibiliVideo ParseData(string HtmlCode,int Av, bool ApiData = false)
         {
             string temp;
@@ -272,7 +271,6 @@ namespace Dal
         /// <param name="HtmlCode"></param>
         /// <param name="s"></param>
         /// <returns></returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static List<Mode.BilibiliPInfo> AnalysisPart(string HtmlCode, Mode.BilibiliVideo s)
         {
             // Three page layouts are tried in turn, and the first that matches decides the list.
@@ -363,7 +361,6 @@ namespace Dal
         /// <param name="av"></param>
         /// <param name="Title"></param>
         /// <returns>cid</returns>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         private static int FunGetCid(string s, int av, out string Title)
         {
             // Title stays "" and the result stays 0 unless a step succeeds. Any exception returns
@@ -411,7 +408,6 @@ namespace Dal
         /// 根据UID获取UP头像
         /// </summary>
         /// <param name="VideoInfo">视频信息，头像写入UpImage</param>
-        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public static void GetUpImage(ref Mode.BilibiliVideo VideoInfo)
         {
             // Writes the avatar into UpImage. On any failure UpImage is left as it was, and the
