@@ -55,8 +55,8 @@ namespace Common
 
 		static Aes()
 		{
-			saltText = StringTable.D5fInpAaBm(0);
-			passwordText = StringTable.D5fInpAaBm(26);
+			saltText = StringTable.Get(0);
+			passwordText = StringTable.Get(26);
 		}
 	}
 }

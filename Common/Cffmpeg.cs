@@ -10,7 +10,7 @@ namespace Common
 	{
 		public static bool MergeFiles(string Files, string ToFilesPath, long FileLength)
 		{
-			string text = PubliConfig.TempDir + StringTable.D5fInpAaBm(50) + new Random().NextDouble().ToString() + StringTable.D5fInpAaBm(70);
+			string text = PubliConfig.TempDir + StringTable.Get(50) + new Random().NextDouble().ToString() + StringTable.Get(70);
 			string text2 = "";
 			try
 			{
@@ -31,7 +31,7 @@ namespace Common
 				Process process;
 				while (true)
 				{
-					text2 = PubliConfig.TempDir + StringTable.D5fInpAaBm(82) + new Random().NextDouble().ToString();
+					text2 = PubliConfig.TempDir + StringTable.Get(82) + new Random().NextDouble().ToString();
 					if (!Directory.Exists(new FileInfo(text2).DirectoryName))
 					{
 						Directory.CreateDirectory(new FileInfo(text2).DirectoryName);
@@ -42,7 +42,7 @@ namespace Common
 					Thread.Sleep(1000);
 					process.StartInfo.FileName = text;
 					process.StartInfo.ErrorDialog = false;
-					process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(88), text2, StripQuotes(ToFilesPath));
+					process.StartInfo.Arguments = string.Format(StringTable.Get(88), text2, StripQuotes(ToFilesPath));
 					process.StartInfo.UseShellExecute = true;
 					process.StartInfo.CreateNoWindow = false;
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
@@ -52,7 +52,7 @@ namespace Common
 						break;
 					}
 					num += 600;
-					KillProcessByName(text.Replace(StringTable.D5fInpAaBm(70), ""));
+					KillProcessByName(text.Replace(StringTable.Get(70), ""));
 					try
 					{
 						File.Delete(text);
@@ -116,11 +116,11 @@ namespace Common
 				while (true)
 				{
 					process = new Process();
-					text = PubliConfig.TempDir + StringTable.D5fInpAaBm(164) + new Random().NextDouble().ToString() + StringTable.D5fInpAaBm(70);
+					text = PubliConfig.TempDir + StringTable.Get(164) + new Random().NextDouble().ToString() + StringTable.Get(70);
 					File.Copy(PubliConfig.FFMPEGFilePath, text);
 					Thread.Sleep(1000);
 					process.StartInfo.FileName = text;
-					process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(182), StripQuotes(FilesPath), StripQuotes(ToFilesPath));
+					process.StartInfo.Arguments = string.Format(StringTable.Get(182), StripQuotes(FilesPath), StripQuotes(ToFilesPath));
 					process.StartInfo.ErrorDialog = false;
 					process.StartInfo.UseShellExecute = true;
 					process.StartInfo.CreateNoWindow = false;
@@ -131,7 +131,7 @@ namespace Common
 						break;
 					}
 					num += 600;
-					KillProcessByName(text.Replace(StringTable.D5fInpAaBm(70), ""));
+					KillProcessByName(text.Replace(StringTable.Get(70), ""));
 					try
 					{
 						File.Delete(text);

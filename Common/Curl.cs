@@ -13,7 +13,7 @@ namespace Common
 		{
 			Process process = new Process();
 			process.StartInfo.FileName = curlPath;
-			process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(222), Gzip ? StringTable.D5fInpAaBm(268) : "", EscapeQuotes(FilePath), EscapeQuotes(Url));
+			process.StartInfo.Arguments = string.Format(StringTable.Get(222), Gzip ? StringTable.Get(268) : "", EscapeQuotes(FilePath), EscapeQuotes(Url));
 			process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 			process.Start();
 			process.WaitForExit();
@@ -24,7 +24,7 @@ namespace Common
 		{
 			int num = 0;
 			int num2 = (int)PubliConfig.DLength * 30 * 1000;
-			Log(string.Format(StringTable.D5fInpAaBm(298), num2 / 1000), _av, _p, _type);
+			Log(string.Format(StringTable.Get(298), num2 / 1000), _av, _p, _type);
 			while (num <= 100)
 			{
 				try
@@ -32,12 +32,12 @@ namespace Common
 					FileInfo fileInfo = new FileInfo(FilePath);
 					if (fileInfo.Exists && fileInfo.Length - 1 == Range[1] - Range[0])
 					{
-						Log(StringTable.D5fInpAaBm(354), _av, _p, _type);
+						Log(StringTable.Get(354), _av, _p, _type);
 						return true;
 					}
 					Process process = new Process();
 					process.StartInfo.FileName = File.Exists(newCurlPath) ? newCurlPath : curlPath;
-					process.StartInfo.Arguments = string.Format(StringTable.D5fInpAaBm(408), new object[]
+					process.StartInfo.Arguments = string.Format(StringTable.Get(408), new object[]
 					{
 						EscapeQuotes(FilePath),
 						Range[0],
@@ -48,10 +48,10 @@ namespace Common
 					process.StartInfo.UseShellExecute = true;
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					process.Start();
-					Log(string.Format(StringTable.D5fInpAaBm(764), process.StartInfo.Arguments), _av, _p, _type);
+					Log(string.Format(StringTable.Get(764), process.StartInfo.Arguments), _av, _p, _type);
 					if (!process.WaitForExit(num2))
 					{
-						Log(string.Format(StringTable.D5fInpAaBm(808), num + 1), _av, _p, _type);
+						Log(string.Format(StringTable.Get(808), num + 1), _av, _p, _type);
 						num++;
 					}
 					try
@@ -74,7 +74,7 @@ namespace Common
 								FileInfo[] files = new FileInfo(FilePath).Directory.GetFiles();
 								foreach (FileInfo fileInfo2 in files)
 								{
-									if (fileInfo2.Name.StartsWith(string.Format(StringTable.D5fInpAaBm(862), _av, _p, _type)) && fileInfo2.Length - 1 == Range[1] - Range[0])
+									if (fileInfo2.Name.StartsWith(string.Format(StringTable.Get(862), _av, _p, _type)) && fileInfo2.Length - 1 == Range[1] - Range[0])
 									{
 										try
 										{
@@ -83,12 +83,12 @@ namespace Common
 										}
 										catch
 										{
-											throw new Exception(StringTable.D5fInpAaBm(888));
+											throw new Exception(StringTable.Get(888));
 										}
 									}
 								}
 							}
-							Log(string.Format(StringTable.D5fInpAaBm(904), num + 1), _av, _p, _type);
+							Log(string.Format(StringTable.Get(904), num + 1), _av, _p, _type);
 							num++;
 						}
 						else
@@ -103,11 +103,11 @@ namespace Common
 				}
 				catch (Exception arg)
 				{
-					Log(string.Format(StringTable.D5fInpAaBm(996), arg.ToString(), num + 1), _av, _p, _type);
+					Log(string.Format(StringTable.Get(996), arg.ToString(), num + 1), _av, _p, _type);
 					num++;
 				}
 			}
-			Log(string.Format(StringTable.D5fInpAaBm(1058), FilePath), _av, _p, _type);
+			Log(string.Format(StringTable.Get(1058), FilePath), _av, _p, _type);
 			return false;
 		}
 
@@ -116,12 +116,12 @@ namespace Common
 			try
 			{
 				HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(Url);
-				httpWebRequest.Method = StringTable.D5fInpAaBm(1110);
-				httpWebRequest.Referer = StringTable.D5fInpAaBm(1120);
-				httpWebRequest.Accept = StringTable.D5fInpAaBm(1170);
+				httpWebRequest.Method = StringTable.Get(1110);
+				httpWebRequest.Referer = StringTable.Get(1120);
+				httpWebRequest.Accept = StringTable.Get(1170);
 				httpWebRequest.ReadWriteTimeout = time;
-				httpWebRequest.Headers.Set(StringTable.D5fInpAaBm(1176), StringTable.D5fInpAaBm(1210));
-				httpWebRequest.UserAgent = StringTable.D5fInpAaBm(1224);
+				httpWebRequest.Headers.Set(StringTable.Get(1176), StringTable.Get(1210));
+				httpWebRequest.UserAgent = StringTable.Get(1224);
 				httpWebRequest.CookieContainer = new CookieContainer();
 				httpWebRequest.AddRange(Range[0], Range[1]);
 				using (HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse())
@@ -145,7 +145,7 @@ namespace Common
 			}
 			catch (Exception arg)
 			{
-				Log(string.Format(StringTable.D5fInpAaBm(1452), arg.ToString()), _av, _p, _type);
+				Log(string.Format(StringTable.Get(1452), arg.ToString()), _av, _p, _type);
 			}
 		}
 

@@ -113,7 +113,7 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
         {
             string uRL;
             string anime;
-            uRL = String.Format(StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(952), SpID, NewC.ConvertDateTimeInt(DateTime.Now));
+            uRL = String.Format(StringResources.StringTable.Get(952), SpID, NewC.ConvertDateTimeInt(DateTime.Now));
             anime = NewC.GET_HTTP(uRL);
             // A reply without "result" gives null. GetAnimeDownString then fails on the first
             // lookup and throws.
@@ -139,12 +139,12 @@ public static BilibiliSP GetAnimeDownString(int AnimeID)
                 BilibiliSP SP = new BilibiliSP();
                 SP.SpID = AnimeID;
                 SP.Title = data["title"].ToString();
-                SP.Cover= data[StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1282)].ToString();
+                SP.Cover= data[StringResources.StringTable.Get(1282)].ToString();
                 // All three spellings of the br tag are removed, so the description has no
                 // line-break markup.
                 SP.Description = data["evaluate"].ToString().Replace("<br />", "").Replace("<br/>", "").Replace("<br>", "");
                 SP.IsFinish = Convert.ToInt32(data["is_finish"]);
-                SP.IsStared = Convert.ToInt32(data[StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1358)]);
+                SP.IsStared = Convert.ToInt32(data[StringResources.StringTable.Get(1358)]);
                 SP.Weekday = Convert.ToInt32(data["weekday"]);
                 // Seasons and episodes are kept only when they were deserialized as an ArrayList.
                 // Otherwise they are null, so callers must check for null.
@@ -167,8 +167,8 @@ public static int GetAvForMovieID(int MovieID)
             int MovieAv;
             try
             {
-                MovieHtml = NewC.GET_HTTP(string.Format(StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1438), MovieID));
-                MovieAv = Convert.ToInt32(NewC.GetString(MovieHtml, StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1518), StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1532), false, 0));
+                MovieHtml = NewC.GET_HTTP(string.Format(StringResources.StringTable.Get(1438), MovieID));
+                MovieAv = Convert.ToInt32(NewC.GetString(MovieHtml, StringResources.StringTable.Get(1518), StringResources.StringTable.Get(1532), false, 0));
             }
             catch
             {
@@ -184,7 +184,7 @@ public static int GetAvForMovieID(int MovieID)
         /// </summary>
         private static string BuildPlayUrl(int CID, bool IsMp4 = true)
          {
-             string IOSAppKey = StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1540);
+             string IOSAppKey = StringResources.StringTable.Get(1540);
             IDictionary<string, string> postDataDict = new Dictionary<string, string>();
             postDataDict.Add("appkey", "YOUR_PLAY_APP_KEY");
             postDataDict.Add("cid", CID.ToString());
@@ -203,7 +203,7 @@ public static int GetAvForMovieID(int MovieID)
             // dropped, followed directly by the decrypted secret.
             string sign = GetMd5Hex(Encoding.UTF8.GetBytes(postBuffer.ToString().Substring(0, postBuffer.Length - 1) + NewC.Decrypt(IOSAppKey, "YOUR_DECRYPT_KEY"))).ToLower();
             // The same trimmed query goes into the address, so it matches exactly what was signed.
-            string DataAfterSort = StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1784) + postBuffer.ToString().Substring(0, postBuffer.Length - 1) + StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1866) + sign;
+            string DataAfterSort = StringResources.StringTable.Get(1784) + postBuffer.ToString().Substring(0, postBuffer.Length - 1) + StringResources.StringTable.Get(1866) + sign;
             return DataAfterSort;
         }
 
@@ -218,7 +218,7 @@ public static int GetAvForMovieID(int MovieID)
             byte[] data = _md5.ComputeHash(info);
             for (int i = 0; i < data.Length; i++)
             {
-                result += data[i].ToString(StringResources.lChBWjJkIM5J2uWVFw.oJqpnRldC(1882));
+                result += data[i].ToString(StringResources.StringTable.Get(1882));
             }
             return result;
         }

@@ -6,7 +6,7 @@ namespace Strings
 {
     public static class StringTable
     {
-        public static string D5fInpAaBm(int index)
+        public static string Get(int index)
         {
             throw new NotSupportedException("Hidden string " + index + " of Strings.StringTable is not available in this build.");
         }
@@ -15,9 +15,9 @@ namespace Strings
 
 namespace StringResources
 {
-    public static class lChBWjJkIM5J2uWVFw
+    public static class StringTable
     {
-        public static string oJqpnRldC(int index)
+        public static string Get(int index)
         {
             throw new NotSupportedException("Hidden string " + index + " of StringResources is not available in this build.");
         }
