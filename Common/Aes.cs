@@ -12,10 +12,10 @@ namespace Common
 		private static string passwordText;
 		public static string Encrypt_AES(string input)
 		{
-			byte[] bytes = Encoding.UTF8.GetBytes(input);
-			byte[] bytes2 = Encoding.UTF8.GetBytes(saltText);
+			byte[] inputBytes = Encoding.UTF8.GetBytes(input);
+			byte[] saltBytes = Encoding.UTF8.GetBytes(saltText);
 			AesManaged aesManaged = new AesManaged();
-			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(passwordText, bytes2);
+			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(passwordText, saltBytes);
 			aesManaged.BlockSize = aesManaged.LegalBlockSizes[0].MaxSize;
 			aesManaged.KeySize = aesManaged.LegalKeySizes[0].MaxSize;
 			aesManaged.Key = rfc2898DeriveBytes.GetBytes(aesManaged.KeySize / 8);
@@ -23,10 +23,9 @@ namespace Common
 			ICryptoTransform transform = aesManaged.CreateEncryptor();
 			MemoryStream memoryStream = new MemoryStream();
 			CryptoStream stream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
-			stream.Write(bytes, 0, bytes.Length);
+			stream.Write(inputBytes, 0, inputBytes.Length);
 			stream.Close();
-			string result = Convert.ToBase64String(memoryStream.ToArray());
-			return result;
+			return Convert.ToBase64String(memoryStream.ToArray());
 		}
 
 		public static string Decrypt_AES(string input)
@@ -35,10 +34,10 @@ namespace Common
 			{
 				return "";
 			}
-			byte[] array = Convert.FromBase64String(input);
-			byte[] bytes = Encoding.UTF8.GetBytes(saltText);
+			byte[] inputBytes = Convert.FromBase64String(input);
+			byte[] saltBytes = Encoding.UTF8.GetBytes(saltText);
 			AesManaged aesManaged = new AesManaged();
-			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(passwordText, bytes);
+			Rfc2898DeriveBytes rfc2898DeriveBytes = new Rfc2898DeriveBytes(passwordText, saltBytes);
 			aesManaged.BlockSize = aesManaged.LegalBlockSizes[0].MaxSize;
 			aesManaged.KeySize = aesManaged.LegalKeySizes[0].MaxSize;
 			aesManaged.Key = rfc2898DeriveBytes.GetBytes(aesManaged.KeySize / 8);
@@ -46,11 +45,10 @@ namespace Common
 			ICryptoTransform transform = aesManaged.CreateDecryptor();
 			MemoryStream memoryStream = new MemoryStream();
 			CryptoStream cryptoStream = new CryptoStream(memoryStream, transform, CryptoStreamMode.Write);
-			cryptoStream.Write(array, 0, array.Length);
+			cryptoStream.Write(inputBytes, 0, inputBytes.Length);
 			cryptoStream.Close();
-			byte[] array2 = memoryStream.ToArray();
-			string result = Encoding.UTF8.GetString(array2, 0, array2.Length);
-			return result;
+			byte[] outputBytes = memoryStream.ToArray();
+			return Encoding.UTF8.GetString(outputBytes, 0, outputBytes.Length);
 		}
 
 		static Aes()

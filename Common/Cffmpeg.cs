@@ -10,53 +10,53 @@ namespace Common
 	{
 		public static bool MergeFiles(string Files, string ToFilesPath, long FileLength)
 		{
-			string text = PubliConfig.TempDir + StringTable.Get(50) + new Random().NextDouble().ToString() + StringTable.Get(70);
-			string text2 = "";
+			string ffmpegCopy = PubliConfig.TempDir + StringTable.Get(50) + new Random().NextDouble().ToString() + StringTable.Get(70);
+			string listPath = "";
 			try
 			{
-				int num = 60000;
+				int timeout = 60000;
 				if (FileLength > 214572800)
 				{
-					num = 300000;
+					timeout = 300000;
 				}
 				else if (FileLength > 114572800)
 				{
-					num = 150000;
+					timeout = 150000;
 				}
 				else
 				{
-					num = 100000;
+					timeout = 100000;
 				}
 				int tries = 0;
 				Process process;
 				while (true)
 				{
-					text2 = PubliConfig.TempDir + StringTable.Get(82) + new Random().NextDouble().ToString();
-					if (!Directory.Exists(new FileInfo(text2).DirectoryName))
+					listPath = PubliConfig.TempDir + StringTable.Get(82) + new Random().NextDouble().ToString();
+					if (!Directory.Exists(new FileInfo(listPath).DirectoryName))
 					{
-						Directory.CreateDirectory(new FileInfo(text2).DirectoryName);
+						Directory.CreateDirectory(new FileInfo(listPath).DirectoryName);
 					}
-					File.WriteAllText(text2, Files);
+					File.WriteAllText(listPath, Files);
 					process = new Process();
-					File.Copy(PubliConfig.FFMPEGFilePath, text);
+					File.Copy(PubliConfig.FFMPEGFilePath, ffmpegCopy);
 					Thread.Sleep(1000);
-					process.StartInfo.FileName = text;
+					process.StartInfo.FileName = ffmpegCopy;
 					process.StartInfo.ErrorDialog = false;
-					process.StartInfo.Arguments = string.Format(StringTable.Get(88), text2, StripQuotes(ToFilesPath));
+					process.StartInfo.Arguments = string.Format(StringTable.Get(88), listPath, StripQuotes(ToFilesPath));
 					process.StartInfo.UseShellExecute = true;
 					process.StartInfo.CreateNoWindow = false;
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					process.Start();
-					if (process.WaitForExit(num))
+					if (process.WaitForExit(timeout))
 					{
 						break;
 					}
-					num += 600;
-					KillProcessByName(text.Replace(StringTable.Get(70), ""));
+					timeout += 600;
+					KillProcessByName(ffmpegCopy.Replace(StringTable.Get(70), ""));
 					try
 					{
-						File.Delete(text);
-						File.Delete(text2);
+						File.Delete(ffmpegCopy);
+						File.Delete(listPath);
 					}
 					catch
 					{
@@ -78,13 +78,13 @@ namespace Common
 			{
 				try
 				{
-					if (File.Exists(text))
+					if (File.Exists(ffmpegCopy))
 					{
-						File.Delete(text);
+						File.Delete(ffmpegCopy);
 					}
-					if (File.Exists(text2))
+					if (File.Exists(listPath))
 					{
-						File.Delete(text2);
+						File.Delete(listPath);
 					}
 				}
 				catch
@@ -95,46 +95,46 @@ namespace Common
 
 		public static bool GetAudio(string FilesPath, string ToFilesPath, long Mp4FileLength)
 		{
-			int num = 0;
+			int timeout = 0;
 			if (Mp4FileLength > 214572800)
 			{
-				num = 300000;
+				timeout = 300000;
 			}
 			else if (Mp4FileLength > 114572800)
 			{
-				num = 150000;
+				timeout = 150000;
 			}
 			else
 			{
-				num = 100000;
+				timeout = 100000;
 			}
 			try
 			{
 				int tries = 0;
 				Process process;
-				string text;
+				string ffmpegCopy;
 				while (true)
 				{
 					process = new Process();
-					text = PubliConfig.TempDir + StringTable.Get(164) + new Random().NextDouble().ToString() + StringTable.Get(70);
-					File.Copy(PubliConfig.FFMPEGFilePath, text);
+					ffmpegCopy = PubliConfig.TempDir + StringTable.Get(164) + new Random().NextDouble().ToString() + StringTable.Get(70);
+					File.Copy(PubliConfig.FFMPEGFilePath, ffmpegCopy);
 					Thread.Sleep(1000);
-					process.StartInfo.FileName = text;
+					process.StartInfo.FileName = ffmpegCopy;
 					process.StartInfo.Arguments = string.Format(StringTable.Get(182), StripQuotes(FilesPath), StripQuotes(ToFilesPath));
 					process.StartInfo.ErrorDialog = false;
 					process.StartInfo.UseShellExecute = true;
 					process.StartInfo.CreateNoWindow = false;
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					process.Start();
-					if (process.WaitForExit(num))
+					if (process.WaitForExit(timeout))
 					{
 						break;
 					}
-					num += 600;
-					KillProcessByName(text.Replace(StringTable.Get(70), ""));
+					timeout += 600;
+					KillProcessByName(ffmpegCopy.Replace(StringTable.Get(70), ""));
 					try
 					{
-						File.Delete(text);
+						File.Delete(ffmpegCopy);
 					}
 					catch
 					{
@@ -148,7 +148,7 @@ namespace Common
 				process.Close();
 				try
 				{
-					File.Delete(text);
+					File.Delete(ffmpegCopy);
 				}
 				catch
 				{

@@ -22,10 +22,10 @@ namespace Common
 
 		public static bool DownFile(string Url, string FilePath, long[] Range, int _av, double _p, int _type,  string newCurlPath = "")
 		{
-			int num = 0;
-			int num2 = (int)PubliConfig.DLength * 30 * 1000;
-			Log(string.Format(StringTable.Get(298), num2 / 1000), _av, _p, _type);
-			while (num <= 100)
+			int tries = 0;
+			int timeout = PubliConfig.DLength * 30 * 1000;
+			Log(string.Format(StringTable.Get(298), timeout / 1000), _av, _p, _type);
+			while (tries <= 100)
 			{
 				try
 				{
@@ -49,10 +49,10 @@ namespace Common
 					process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
 					process.Start();
 					Log(string.Format(StringTable.Get(764), process.StartInfo.Arguments), _av, _p, _type);
-					if (!process.WaitForExit(num2))
+					if (!process.WaitForExit(timeout))
 					{
-						Log(string.Format(StringTable.Get(808), num + 1), _av, _p, _type);
-						num++;
+						Log(string.Format(StringTable.Get(808), tries + 1), _av, _p, _type);
+						tries++;
 					}
 					try
 					{
@@ -65,21 +65,21 @@ namespace Common
 					fileInfo = new FileInfo(FilePath);
 					if (fileInfo.Length - 1 != Range[1] - Range[0])
 					{
-						DownloadRange(Url, Range, FilePath, num2, _av, _p, _type);
+						DownloadRange(Url, Range, FilePath, timeout, _av, _p, _type);
 						fileInfo = new FileInfo(FilePath);
 						if (fileInfo.Length - 1 != Range[1] - Range[0])
 						{
-							if (num >= 3 && PubliConfig.ForcedEnabled)
+							if (tries >= 3 && PubliConfig.ForcedEnabled)
 							{
 								FileInfo[] files = new FileInfo(FilePath).Directory.GetFiles();
-								foreach (FileInfo fileInfo2 in files)
+								foreach (FileInfo otherFile in files)
 								{
-									if (fileInfo2.Name.StartsWith(string.Format(StringTable.Get(862), _av, _p, _type)) && fileInfo2.Length - 1 == Range[1] - Range[0])
+									if (otherFile.Name.StartsWith(string.Format(StringTable.Get(862), _av, _p, _type)) && otherFile.Length - 1 == Range[1] - Range[0])
 									{
 										try
 										{
 											fileInfo.Delete();
-											fileInfo2.CopyTo(FilePath);
+											otherFile.CopyTo(FilePath);
 										}
 										catch
 										{
@@ -88,8 +88,8 @@ namespace Common
 									}
 								}
 							}
-							Log(string.Format(StringTable.Get(904), num + 1), _av, _p, _type);
-							num++;
+							Log(string.Format(StringTable.Get(904), tries + 1), _av, _p, _type);
+							tries++;
 						}
 						else
 						{
@@ -101,10 +101,10 @@ namespace Common
 						return true;
 					}
 				}
-				catch (Exception arg)
+				catch (Exception ex)
 				{
-					Log(string.Format(StringTable.Get(996), arg.ToString(), num + 1), _av, _p, _type);
-					num++;
+					Log(string.Format(StringTable.Get(996), ex.ToString(), tries + 1), _av, _p, _type);
+					tries++;
 				}
 			}
 			Log(string.Format(StringTable.Get(1058), FilePath), _av, _p, _type);
@@ -128,24 +128,24 @@ namespace Common
 				{
 					using (Stream responseStream = httpWebResponse.GetResponseStream())
 					{
-						int num = 1024;
-						byte[] array = new byte[num];
-						int num2 = responseStream.Read(array, 0, num);
+						int bufferSize = 1024;
+						byte[] buffer = new byte[bufferSize];
+						int read = responseStream.Read(buffer, 0, bufferSize);
 						using (FileStream fileStream = new FileStream(FilePath, FileMode.Create))
 						{
-							while (num2 > 0)
+							while (read > 0)
 							{
-								fileStream.Write(array, 0, num2);
-								num2 = responseStream.Read(array, 0, num);
+								fileStream.Write(buffer, 0, read);
+								read = responseStream.Read(buffer, 0, bufferSize);
 							}
 						}
 					}
 					httpWebRequest.Abort();
 				}
 			}
-			catch (Exception arg)
+			catch (Exception ex)
 			{
-				Log(string.Format(StringTable.Get(1452), arg.ToString()), _av, _p, _type);
+				Log(string.Format(StringTable.Get(1452), ex.ToString()), _av, _p, _type);
 			}
 		}
 

@@ -44,10 +44,10 @@ namespace Common
 			}
 			lock (syncRoot)
 			{
-				int num = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
-				if (num >= 0)
+				int index = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
+				if (index >= 0)
 				{
-					downInfos[num] = Info;
+					downInfos[index] = Info;
 				}
 				else
 				{
@@ -65,10 +65,10 @@ namespace Common
 			}
 			lock (syncRoot)
 			{
-				int num = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
-				if (num >= 0)
+				int index = downInfos.FindIndex((JJ_DownInfo d) => JsonToDictionary.ObjectToJSON(d.Pinfo) == JsonToDictionary.ObjectToJSON(Info.Pinfo));
+				if (index >= 0)
 				{
-					downInfos.RemoveAt(num);
+					downInfos.RemoveAt(index);
 					Save();
 				}
 			}
@@ -78,8 +78,7 @@ namespace Common
 		{
 			try
 			{
-				string contents =  JsonToDictionary.ObjectToJSON(downInfos);
-				File.WriteAllText(PubliConfig.DownInfoPath, contents, Encoding.UTF8);
+				File.WriteAllText(PubliConfig.DownInfoPath, JsonToDictionary.ObjectToJSON(downInfos), Encoding.UTF8);
 			}
 			catch
 			{
