@@ -203,7 +203,7 @@ namespace Common
         /// <summary>
         /// \uXXXX 转为文字
         /// </summary>
-        public static string ToGB2312(string Str)
+        public static string UnescapeUnicode(string Str)
         {
             return Regex.Replace(Str, @"\\u([0-9a-fA-F]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
         }

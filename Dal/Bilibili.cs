@@ -93,7 +93,7 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
                 string[] Urls = new string[UrlMach.Count];
                 for (int i = 0; i < UrlMach.Count; i++)
                 {
-                    Urls[i] = UrlMach[i].Groups[1].Value.ToString().Trim();
+                    Urls[i] = UrlMach[i].Groups[1].Value.Trim();
                 }
                 Info.Durls.Add(new DownInfoDurl
                 {
@@ -111,10 +111,10 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
         /// </summary>
         private static Dictionary<string, object> GetBangumiData(int SpID)
         {
-            string uRL;
+            string url;
             string anime;
-            uRL = String.Format(StringResources.StringTable.Get(952), SpID, NewC.ConvertDateTimeInt(DateTime.Now));
-            anime = NewC.GET_HTTP(uRL);
+            url = String.Format(StringResources.StringTable.Get(952), SpID, NewC.ConvertDateTimeInt(DateTime.Now));
+            anime = NewC.GET_HTTP(url);
             // A reply without "result" gives null. GetAnimeDownString then fails on the first
             // lookup and throws.
             if (!anime.Contains("result") || anime.Trim() == string.Empty)
@@ -125,7 +125,7 @@ public static bilibiliDownInfo GetDownInfo(int CID, bool IsMp4 = true)
             // "callbackWrapper({...});" becomes "{...}": the closing paren, semicolon and line
             // breaks after the object are trimmed.
             anime = anime.Replace("callbackWrapper(", "").TrimEnd(')', ';', ' ', '\r', '\n');
-            return (Dictionary<string, object>) ((Dictionary<string, object>) Common.JsonToDictionary.ToDictionaryForJavaScriptSerializer(anime))["result"];
+            return (Dictionary<string, object>) Common.JsonToDictionary.ToDictionaryForJavaScriptSerializer(anime)["result"];
         }
 
         /// <summary>
@@ -233,7 +233,7 @@ public static int GetAvForMovieID(int MovieID)
         {
             // The result of the login module is not passed back. This method always returns an
             // empty string.
-            string ret = Dal.bi.Login.LoginBilibili(Username, Password, Code);
+            Dal.bi.Login.LoginBilibili(Username, Password, Code);
             return "";
         }
     }

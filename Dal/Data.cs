@@ -167,17 +167,17 @@ namespace Dal
 
             try
             {
-                bool zd = false;
+                bool needLogin = false;
                 // A page holding any of the configured login keys gets the notice as its title and
                 // an empty part list, and no other field is read.
                 foreach (var item in Common.PubliConfig.NeedLoginKeys)
                     if (HtmlCode.Contains(item))
                     {
-                        zd = true;
+                        needLogin = true;
                         break;
                     }
 
-                if (zd)
+                if (needLogin)
                 {
                     vInfo.Title = Common.PubliConfig.NullOrBanVideoMsg;
                     vInfo.DownLoadData = new List<Mode.BilibiliPInfo>();
@@ -269,9 +269,9 @@ namespace Dal
         /// 解析分P
         /// </summary>
         /// <param name="HtmlCode"></param>
-        /// <param name="s"></param>
+        /// <param name="video"></param>
         /// <returns></returns>
-        private static List<Mode.BilibiliPInfo> AnalysisPart(string HtmlCode, Mode.BilibiliVideo s)
+        private static List<Mode.BilibiliPInfo> AnalysisPart(string HtmlCode, Mode.BilibiliVideo video)
         {
             // Three page layouts are tried in turn, and the first that matches decides the list.
             // Parts are numbered from 1 in the order they appear.
@@ -284,10 +284,10 @@ namespace Dal
                 {
                     ResultData.Add(new Mode.BilibiliPInfo()
                     {
-                        Av = s.Av,
+                        Av = video.Av,
                         Cid = Convert.ToInt32(m.Groups[2].Value),
                         PName = m.Groups[1].Value,
-                        Name = s.Title,
+                        Name = video.Title,
                         P = initIndex++
                     });
                 }
@@ -302,10 +302,10 @@ namespace Dal
                 {
                     ResultData.Add(new Mode.BilibiliPInfo()
                     {
-                        Av = s.Av,
+                        Av = video.Av,
                         Cid = Convert.ToInt32(m.Groups[3].Value),
-                        PName = string.Format("P{0}：{1}", initIndex, Common.NewC.ToGB2312(m.Groups[2].Value)),
-                        Name = s.Title,
+                        PName = string.Format("P{0}：{1}", initIndex, Common.NewC.UnescapeUnicode(m.Groups[2].Value)),
+                        Name = video.Title,
                         P = initIndex++
                     });
                 }
@@ -319,13 +319,13 @@ namespace Dal
             if (mc.Count == 0)
             {
                 string _title = "";
-                int _cid = FunGetCid(HtmlCode, s.Av, out _title);
+                int _cid = FunGetCid(HtmlCode, video.Av, out _title);
                 ResultData.Add(new Mode.BilibiliPInfo()
                 {
-                    Av = s.Av,
+                    Av = video.Av,
                     Cid = _cid,
-                    PName = _title == "" ? "" : _title,
-                    Name = s.Title,
+                    PName = _title,
+                    Name = video.Title,
                     P = 1
                 });
             }
@@ -337,14 +337,14 @@ namespace Dal
                     string _title = "";
                     // Each part passes its own page's URL (this av number, page initIndex), so
                     // FunGetCid makes one HTTP request per part. If no title comes back, the option
-                    // text is used after ToGB2312.
-                    int _cid = FunGetCid(string.Format("https://www.bilibili.com/video/av{0}/?p={1}", s.Av, initIndex), s.Av, out _title);
+                    // text is used after UnescapeUnicode.
+                    int _cid = FunGetCid(string.Format("https://www.bilibili.com/video/av{0}/?p={1}", video.Av, initIndex), video.Av, out _title);
                     ResultData.Add(new Mode.BilibiliPInfo()
                     {
-                        Av = s.Av,
+                        Av = video.Av,
                         Cid = _cid,
-                        PName = _title == "" ? Common.NewC.ToGB2312(m.Groups[2].Value.ToString()) : _title,
-                        Name = s.Title,
+                        PName = _title == "" ? Common.NewC.UnescapeUnicode(m.Groups[2].Value) : _title,
+                        Name = video.Title,
                         P = initIndex++
                     });
                 }

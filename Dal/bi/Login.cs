@@ -18,7 +18,7 @@ namespace Dal.bi
         /// Shared by every request in this class, so the captcha cookie is the one sent with the
         /// login post; concurrent sign-ins would overwrite each other.
         /// </summary>
-        static CookieContainer CCo = new CookieContainer();
+        static CookieContainer Cookies = new CookieContainer();
 
         /// <summary>
         /// 初始化,获取cookie
@@ -28,13 +28,13 @@ namespace Dal.bi
             //第一个页面
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://passport.bilibili.com/login?act=getkey&r=" + new Random().NextDouble().ToString());
             // Starts a fresh jar, dropping cookies from any earlier attempt.
-            CCo = new CookieContainer();
-            request.CookieContainer = CCo;
+            Cookies = new CookieContainer();
+            request.CookieContainer = Cookies;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.Default);
-                string strOut = sr.ReadToEnd();
-                CCo = request.CookieContainer;//记录cooki
+                sr.ReadToEnd();
+                Cookies = request.CookieContainer;//记录cooki
             }
         }
 
@@ -46,7 +46,7 @@ namespace Dal.bi
         {
             ///第二个页面
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://passport.bilibili.com/login?act=getkey&r=" + new Random().NextDouble().ToString());
-            request.CookieContainer = CCo;
+            request.CookieContainer = Cookies;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.Default);
@@ -55,7 +55,7 @@ namespace Dal.bi
                 // by parsing the JSON.
                 string captchaKEY = Common.NewC.GetString(text, "\"key\":\"", "\"", false, 0);
                 hash = Common.NewC.GetString(text, "\"hash\":\"", "\"", false, 0);
-                CCo = request.CookieContainer;//记录cooki
+                Cookies = request.CookieContainer;//记录cooki
                 return captchaKEY;
             }
         }
@@ -71,12 +71,12 @@ namespace Dal.bi
             Init();//登录第一步获取Cookie
             //Captcha
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create("https://passport.bilibili.com/captcha?r=" + new Random().NextDouble().ToString());
-            request.CookieContainer = CCo;
+            request.CookieContainer = Cookies;
             using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
             {
                 Stream s = response.GetResponseStream();
                 using Image i = Image.FromStream(s);
-                CCo = request.CookieContainer;//记录cooki
+                Cookies = request.CookieContainer;//记录cooki
                 return new Bitmap(i);
             }
         }
@@ -107,7 +107,7 @@ namespace Dal.bi
             myRequest.Referer = "https://passport.bilibili.com/login?act=exit";
             myRequest.ContentType = "application/x-www-form-urlencoded";
             myRequest.UserAgent = "Mozilla/5.0 (Windows NT 6.1; WOW64) AppleWebKit/537.36 (KHTML, like Gecko) Chrome/31.0.1650.57 Safari/537.36";
-            myRequest.CookieContainer = CCo;
+            myRequest.CookieContainer = Cookies;
             byte[] data = Encoding.UTF8.GetBytes(postData);
             myRequest.ContentLength = data.Length;
             using (Stream stream = myRequest.GetRequestStream())
@@ -127,8 +127,7 @@ namespace Dal.bi
                 }
                 else
                 {
-                    string statu = Common.NewC.GetString(text, "\"status\":", "\"", false, 0);
-                    Common.PubliConfig.BilibiliCookie = CCo.GetCookieHeader(new Uri("https://www.bilibili.com"));
+                    Common.PubliConfig.BilibiliCookie = Cookies.GetCookieHeader(new Uri("https://www.bilibili.com"));
                     // Write errors are swallowed, so a successful sign-in can still leave no
                     // cookie file.
                     SaveCookies();
