@@ -8,7 +8,7 @@ namespace Common
         //视频 av 号
         public const string Aid = "av_id";
         //分P
-        public const string Av = "page";
+        public const string Page = "page";
         //第几集
         public const string PNumber = "index";
         //分集标题

@@ -20,7 +20,7 @@ namespace Control
         public bool isWait = false; //等待中
         bool isError = false;   //是否错误
         bool getAudio = false;  //是否提取音频
-        bool downPause = false;  //是否在转码中
+        bool isConverting = false;  //是否在转码中
         public bool isComplete = false; //下载完成
         public bool Loadding = false;   //是否在加载中
         public string errorData = "";
@@ -50,14 +50,14 @@ namespace Control
             this.Margin = new Padding(3, 0, 3, 0);
             this.Borders.BottomColor = Common.PubliConfig.LowProfile ? Color.White : Color.FromArgb(50, Color.White);
 
-            DSkinPictureBox sp = NC_Pic("p");
+            DSkinPictureBox sp = CreatePictureBox("p");
             sp.BackColor = Common.PubliConfig.DownloadBackColor;
             sp.Height = Height;
             sp.Visible = false;
             sp.MouseDoubleClick += new MouseEventHandler(Download_MouseDoubleClick);
             Controls.Add(sp);
 
-            sp = NC_Pic("pic");
+            sp = CreatePictureBox("pic");
             sp.Width = sp.Height = 60;
             sp.SizeMode = PictureBoxSizeMode.Zoom;
             sp.Location = new Point(16, 19);
@@ -65,7 +65,7 @@ namespace Control
             sp.MouseDoubleClick += new MouseEventHandler(Download_MouseDoubleClick);
             Controls.Add(sp);
 
-            sp = NC_Pic("down");
+            sp = CreatePictureBox("down");
             sp.Width = sp.Height = 30;
             sp.SizeMode = PictureBoxSizeMode.Zoom;
             sp.Location = new Point(1000, 35);
@@ -74,26 +74,26 @@ namespace Control
             sp.Cursor = Cursors.Hand;
             Controls.Add(sp);
 
-            sp = NC_Pic("down2");
+            sp = CreatePictureBox("down2");
             sp.Width = sp.Height = 30;
             sp.SizeMode = PictureBoxSizeMode.Zoom;
             sp.Location = new Point(950, 35);
             sp.Image = Properties.Resources.Del;
-            sp.MouseClick += new MouseEventHandler(Download_oneDown);
+            sp.MouseClick += new MouseEventHandler(Download_delWithTempFiles);
             sp.Cursor = Cursors.Hand;
             Controls.Add(sp);
 
-            DSkinLabel sl = NC_Lab("name");
+            DSkinLabel sl = CreateLabel("name");
             sl.Location = new Point(100, 19);
             sl.Font = new Font("宋体", 9);
             sl.ForeColor = Color.WhiteSmoke;
             sl.MouseDoubleClick += new MouseEventHandler(Download_MouseDoubleClick);
-            sl.Click += new EventHandler(tailName_Click);
+            sl.Click += new EventHandler(Lab_name_Open);
             sl.Cursor = Cursors.Hand;
             sl.Text = "name";
             Controls.Add(sl);
 
-            sl = NC_Lab("dir");
+            sl = CreateLabel("dir");
             sl.Location = new Point(100, 42);
             sl.Font = new Font("宋体", 9);
             sl.Cursor = Cursors.Hand;
@@ -104,7 +104,7 @@ namespace Control
             sl.Text = DirPath = Common.PubliConfig.DownloadDir;
             Controls.Add(sl);
 
-            sl = sl = NC_Lab("status");
+            sl = CreateLabel("status");
             sl.Location = new Point(100, 60);
             sl.Font = new Font("宋体", 9);
             sl.ForeColor = Color.Silver;
@@ -113,7 +113,7 @@ namespace Control
             sl.TextChanged += Sl_TextChanged;
             Controls.Add(sl);
 
-            sl = sl = NC_Lab("status2");
+            sl = CreateLabel("status2");
             sl.Location = new Point(100, 60);
             sl.Font = new Font("宋体", 9);
             sl.ForeColor = Color.Silver;
@@ -211,10 +211,10 @@ namespace Control
         /// <summary>
         /// 删除任务及临时文件
         /// </summary>
-        private void Download_oneDown(object sender, MouseEventArgs e)
+        private void Download_delWithTempFiles(object sender, MouseEventArgs e)
         {
             // No deletion while converting, since the conversion is still using the files.
-            if (downPause) return;
+            if (isConverting) return;
             if (MessageBox.Show("是否将下载任务下载在第一位？", "下载任务", MessageBoxButtons.OKCancel, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1) != DialogResult.OK)
                 return;
             // A running task's worker sees isPause and gives its NowTask slot back itself.
@@ -280,7 +280,7 @@ namespace Control
         {
             try
             {
-                if (e.Button == MouseButtons.Right || downPause) return;
+                if (e.Button == MouseButtons.Right || isConverting) return;
             }
             catch { }
             if (isComplete && !getAudio)
@@ -296,7 +296,7 @@ namespace Control
         /// <summary>
         /// 打开网页
         /// </summary>
-        private void tailName_Click(object sender, EventArgs e)
+        private void Lab_name_Open(object sender, EventArgs e)
         {
             Common.PubliConfig.OpenUrl = string.Format("https://www.bilibili.com/video/av{0}", (Tag as Mode.BilibiliPInfo).Av);
         }
@@ -436,13 +436,13 @@ namespace Control
 
                     StringBuilder bf = new StringBuilder();
                     List<string> deLatefile = new List<string>();
-                    int dep = 0;
+                    int segment = 0;
                     long size = 0;
                     foreach (Mode.DownInfoDurl Durls in Infos.Durls)
                     {
                         if (isPause) return;
                         //开始下载临时文件
-                        string tempPath = string.Format("{0}\\{1}-{2}{3}", Common.PubliConfig.TempDir, SI.Cid, ++dep, SI.IsMp4 ? ".mp4" : ".flv");
+                        string tempPath = string.Format("{0}\\{1}-{2}{3}", Common.PubliConfig.TempDir, SI.Cid, ++segment, SI.IsMp4 ? ".mp4" : ".flv");
                         // Each segment becomes a "file '...'" line, the concat list format that
                         // the ffmpeg wrapper is given for merging in order.
                         bf.Append(string.Format("file '{0}'\r\n", tempPath));
@@ -450,7 +450,7 @@ namespace Control
                         NowDowning(string.Format("开始加载[分段视频{0}]", tempPath));
                         //下载
 
-                        size += MultiThreadDown(Durls.Urls, tempPath, SI.Cid, dep, Infos.Durls.Count);
+                        size += MultiThreadDown(Durls.Urls, tempPath, SI.Cid, segment, Infos.Durls.Count);
                     }
                     // If the task was paused mid-way the segments are kept and nothing is merged,
                     // so the temp files stay for a later Start.
@@ -462,7 +462,7 @@ namespace Control
                         DownXmlBarrage(SI.Cid, OutPath);
                         isComplete = true;
                         //完事了
-                        Invoke(new UiAction(UpdatGridViewList1));
+                        Invoke(new UiAction(MergedCompleteLoad));
                         foreach (string filepath in deLatefile)
                         {
                             try
@@ -553,9 +553,9 @@ namespace Control
 
             if (isComplete && !isPause && !isError)
             {
-                // downPause locks the row during conversion: switch, delete and double-click all
+                // isConverting locks the row during conversion: switch, delete and double-click all
                 // return early while it is set.
-                downPause = true;
+                isConverting = true;
                 ChangeStatus("转码中...");
                 NowDowning("开始转换格式");
                 Invoke(new UiAction(delegate ()
@@ -570,7 +570,7 @@ namespace Control
                 // A failed conversion keeps the video and leaves the task in error, to be retried.
                 if (!Common.Cffmpeg.GetAudio(OutPath, outpath, fi.Length))
                 {
-                    downPause = false;
+                    isConverting = false;
                     DownInfo.isError = true;
                     isPause = true;
                     DownErrorLoad();
@@ -591,10 +591,10 @@ namespace Control
                 _OutPath = outpath;
                 DownInfo.getAudio = false;
                 this.getAudio = false;
-                downPause = false;
+                isConverting = false;
                 DownCompleteLoad();
                 ChangeStatus("下载完成");
-                UpdatGridViewList();
+                ShowDownedTips();
 
             }
         }
@@ -639,7 +639,7 @@ namespace Control
         /// <summary>
         /// 下载完成提示
         /// </summary>
-        private void UpdatGridViewList()
+        private void ShowDownedTips()
         {
             Invoke(new UiAction(delegate ()
             {
@@ -688,7 +688,7 @@ namespace Control
                         Progress = ((double)MT.DownloadSize / 1024 / 1024 / ((double)MT.FileSize / 1024 / 1024) * 100).ToString("0.00");
                         NowLength = MT.DownloadSize;
                         AllLength = MT.FileSize;
-                        Controls.Find("status", true)[0].Text = string.Format("{0}/{1} - {2}%{3}", Common.NewC.FormatSize((double)NowLength), Common.NewC.FormatSize((double)AllLength), Progress, isPause ? "[已暂停]" : "");
+                        Controls.Find("status", true)[0].Text = string.Format("{0}/{1} - {2}%{3}", Common.NewC.FormatSize(NowLength), Common.NewC.FormatSize(AllLength), Progress, isPause ? "[已暂停]" : "");
                         SetProgress(Convert.ToDouble(Progress));
                         NowDowning("[已暂停]");
                     }));
@@ -719,7 +719,7 @@ namespace Control
                                 LowSpeedNum++;
                             }
 
-                            Controls.Find("status", true)[0].Text = string.Format("{0}{1}/{2} {3}/s - {4}%{5}{6}", maxDurls > 0 ? string.Format("[自动合并中下载] 分段视频进度 {0}/{1} ", Now, maxDurls) : "", Common.NewC.FormatSize((double)NowLength), Common.NewC.FormatSize((double)MT.FileSize), Common.NewC.FormatSize(Speed), Progress, (!isPause && LowSpeedNum >= 3 ? "[速度较慢]" : ""), Common.PubliConfig.Debug ? ("[" + LowSpeedNum + "]") : "");
+                            Controls.Find("status", true)[0].Text = string.Format("{0}{1}/{2} {3}/s - {4}%{5}{6}", maxDurls > 0 ? string.Format("[自动合并中下载] 分段视频进度 {0}/{1} ", Now, maxDurls) : "", Common.NewC.FormatSize(NowLength), Common.NewC.FormatSize(MT.FileSize), Common.NewC.FormatSize(Speed), Progress, (!isPause && LowSpeedNum >= 3 ? "[速度较慢]" : ""), Common.PubliConfig.Debug ? ("[" + LowSpeedNum + "]") : "");
                             SetProgress(Convert.ToDouble(Progress));
                             // LastLength only moves when FileSize is known, so bytes that arrive
                             // before the size is known are counted in the first real speed sample.
@@ -741,7 +741,7 @@ namespace Control
             {
                 DownInfo.isError = true;
                 DownInfo.isComplete = true;
-                Invoke(new UiAction(DownErrorLoad1));
+                Invoke(new UiAction(DownErrorLoad));
                 isPause = true;
                 return MT.DownloadSize;
             }
@@ -767,7 +767,7 @@ namespace Control
                             Progress = isPause ? ((double)MT.DownloadSize / 1024 / 1024 / ((double)MT.FileSize / 1024 / 1024) * 100).ToString("0.00") : "100";
                             NowLength = MT.DownloadSize;
                             AllLength = MT.FileSize;
-                            Controls.Find("status", true)[0].Text = string.Format("{0}/{1} - {2}%{3}", Common.NewC.FormatSize((double)NowLength), Common.NewC.FormatSize((double)AllLength), Progress, isPause ? "[已暂停]" : "");
+                            Controls.Find("status", true)[0].Text = string.Format("{0}/{1} - {2}%{3}", Common.NewC.FormatSize(NowLength), Common.NewC.FormatSize(AllLength), Progress, isPause ? "[已暂停]" : "");
                             SetProgress(Convert.ToDouble(Progress));
                             if (isPause)
                             {
@@ -776,7 +776,7 @@ namespace Control
                             }
                             else if (maxDurls == 0)
                             {
-                                UpdatGridViewList();
+                                ShowDownedTips();
                                 isComplete = true;
                                 DownCompleteLoad();
                                 DownInfo.isComplete = true;
@@ -786,7 +786,7 @@ namespace Control
                     }
                     catch (System.Exception ex)
                     {
-                        NowDowning(string.Format("更新下载状态出错 : {0}", ex.Message.ToString()));
+                        NowDowning(string.Format("更新下载状态出错 : {0}", ex.Message));
                     }
                 }));
 
@@ -833,7 +833,7 @@ namespace Control
         public void SetProgress(double Value)
         {
             DSkinPictureBox db = Controls.Find("p", true)[0] as DSkinPictureBox;
-            db.Visible = Value == 0 ? false : true;
+            db.Visible = Value != 0;
             // Value is a percentage from 0 to 100. Example: a 1000 px wide row at 25.5 gets a 255
             // px bar.
             db.Width = (int)(this.Width * (Value / 100));
@@ -892,12 +892,11 @@ namespace Control
         {
             try
             {
-                if (e.Button == MouseButtons.Right || downPause) return;
+                if (e.Button == MouseButtons.Right || isConverting) return;
             }
             catch { }
             if (isComplete && !getAudio)
             {
-                Mode.BilibiliPInfo st = Tag as Mode.BilibiliPInfo;
                 if (File.Exists(OutPath))
                     System.Diagnostics.Process.Start(OutPath);
             }
@@ -959,7 +958,7 @@ namespace Control
         #endregion
 
         #region 动态
-        DSkinPictureBox NC_Pic(string name)
+        DSkinPictureBox CreatePictureBox(string name)
         {
             DSkinPictureBox sp = new DSkinPictureBox();
             sp.Name = name;
@@ -969,7 +968,7 @@ namespace Control
             sp.MouseUp += new MouseEventHandler(sp_MouseUp);
             return sp;
         }
-        DSkinLabel NC_Lab(string name)
+        DSkinLabel CreateLabel(string name)
         {
             DSkinLabel sp = new DSkinLabel();
             sp.Name = name;
@@ -1074,18 +1073,14 @@ namespace Control
             (Controls.Find("p", true)[0] as DSkinPictureBox).BackColor = Common.PubliConfig.DownloadBackColor_Error;
             DownErrorLoad();
         }
-        private void UpdatGridViewList1()
+        private void MergedCompleteLoad()
         {
-            UpdatGridViewList();
+            ShowDownedTips();
             Controls.Find("status", true)[0].Text = "已完成";
             (Controls.Find("down", true)[0] as DSkinPictureBox).Image = Properties.Resources.Del;
             (Controls.Find("down", true)[0] as DSkinPictureBox).Visible = true;
             (Controls.Find("down2", true)[0] as DSkinPictureBox).Visible = false;
             Parent = Parent.Parent.Parent.Controls.Find("DownloadOkPan", true)[0];
-        }
-        private void DownErrorLoad1()
-        {
-            DownErrorLoad();
         }
         #endregion
     }

@@ -118,7 +118,7 @@ namespace Control
         /// <param name="Image">封面图</param>
         private void XmlClick(object e, bool isMp4, int Type, Image Image)
         {
-            if (!IsExistCset())
+            if (!IsExistCurl())
             {
                 MessageBox.Show("请在“工具设置”中先配置并同步工具。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                 return;
@@ -204,7 +204,7 @@ namespace Control
 
         }
 
-        bool IsExistCset()
+        bool IsExistCurl()
         {
             // The hash is read before File.Exists is checked. An empty hash string also passes, so
             // the file only has to exist in that case.
@@ -216,7 +216,7 @@ namespace Control
             else
                 return false;
         }
-        bool IsExistMp4Box()
+        bool IsExistFFmpeg()
         {
             string Md5 = Common.NewC.GetMD5HashFromFile(Common.PubliConfig.FFMPEGFilePath).ToUpper();
             if (File.Exists(Common.PubliConfig.FFMPEGFilePath) && (Md5 == "" || Md5 == Common.PubliConfig.FFMPEGFileMD5.ToUpper()))
@@ -249,7 +249,7 @@ namespace Control
         {
             // This check runs before the right-click test, so a right click can still show the
             // setup message.
-            if (!IsExistMp4Box())
+            if (!IsExistFFmpeg())
             {
                 MessageBox.Show("请在“工具设置”中先配置并同步工具。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                 return;
@@ -281,10 +281,10 @@ namespace Control
                 // panel.
                 if (Tag.GetType() != typeof(Mode.BilibiliPInfo))
                 {
-                    // The value stored under Constant.Av is read as the part number and matched
+                    // The value stored under Constant.Page is read as the part number and matched
                     // against item.P; the one under Constant.Aid is passed as the video id.
-                    var Aid = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Av]);
-                    var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Aid);
+                    var Page = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Page]);
+                    var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Page);
                     int Cid = 0;
                     // The lookup reports failure by putting ERROR into Title, not by throwing.
                     if (PInfo.Title.Contains(ERROR))
@@ -299,7 +299,7 @@ namespace Control
                     }
                     foreach (var item in PInfo.DownLoadData)
                     {
-                        if (Aid == item.P)
+                        if (Page == item.P)
                         {
                             Cid = item.Cid;
                             break;
@@ -311,7 +311,7 @@ namespace Control
                         Cid = PInfo.DownLoadData[0].Cid;
                     try
                     {
-                        // PNumber may be missing or not numeric; the value under Av is used as the
+                        // PNumber may be missing or not numeric; the value under Page is used as the
                         // fallback. The 1.0 default is only kept if the fallback also throws.
                         var pp = 1.0;
                         try
@@ -320,7 +320,7 @@ namespace Control
                         }
                         catch
                         {
-                            pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Av]);
+                            pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Page]);
                         }
 
                         var p = new Mode.BilibiliPInfo()
@@ -342,7 +342,7 @@ namespace Control
             }
             catch (Exception ex)
             {
-                MessageBox.Show("下载DanMaku出错，原因：" + ex.Message.ToString(), "提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+                MessageBox.Show("下载DanMaku出错，原因：" + ex.Message, "提示", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
         }
 
@@ -354,8 +354,8 @@ namespace Control
             // Same lookup as SmallDanmaku2, with the same fallback for PNumber.
             if (Tag.GetType() != typeof(Mode.BilibiliPInfo))
             {
-                var Aid = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Av]);
-                var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Aid);
+                var Page = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Page]);
+                var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Page);
                 int Cid = 0;
                 if (PInfo.Title.Contains(ERROR))
                 {
@@ -369,7 +369,7 @@ namespace Control
                 }
                 foreach (var item in PInfo.DownLoadData)
                 {
-                    if (Aid == item.P)
+                    if (Page == item.P)
                     {
                         Cid = item.Cid;
                         break;
@@ -386,9 +386,9 @@ namespace Control
                     }
                     catch
                     {
-                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Av]);
+                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Page]);
                     }
-                    var p_1 = new Mode.BilibiliPInfo()
+                    var p = new Mode.BilibiliPInfo()
                     {
                         Name = Title,
                         PName = (Tag as Dictionary<string, object>)[Common.Constant.Pname].ToString(),
@@ -396,7 +396,7 @@ namespace Control
                         P = pp,
                         Cid = Cid
                     };
-                    Tag = p_1;
+                    Tag = p;
                 }
                 catch { }
             }
@@ -413,7 +413,7 @@ namespace Control
         {
             var sender = e;
             // This check runs on the worker thread, so its message box is not owned by the form.
-            if (!IsExistCset())
+            if (!IsExistCurl())
             {
                 MessageBox.Show("请在“工具设置”中先配置并同步工具。", "提示", MessageBoxButtons.OK, MessageBoxIcon.Exclamation, MessageBoxDefaultButton.Button1);
                 return;
@@ -422,8 +422,8 @@ namespace Control
             Mode.BilibiliPInfo BiliBiliData;
             if (Tag.GetType() != typeof(Mode.BilibiliPInfo))
             {
-                var Aid = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Av]);
-                var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Aid);
+                var Page = Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Page]);
+                var PInfo = Dal.Bilibili.GetVideoInfo(Convert.ToInt32((Tag as Dictionary<string, object>)[Common.Constant.Aid]), Page);
                 if (PInfo.Title.Contains(ERROR))
                 {
                     MessageBox.Show(PInfo.Title, "提示", MessageBoxButtons.OK, MessageBoxIcon.Asterisk, MessageBoxDefaultButton.Button1, MessageBoxOptions.DefaultDesktopOnly);
@@ -436,7 +436,7 @@ namespace Control
                 }
                 foreach (var item in PInfo.DownLoadData)
                 {
-                    if (Aid == item.P)
+                    if (Page == item.P)
                     {
                         Cid = item.Cid;
                         break;
@@ -453,7 +453,7 @@ namespace Control
                     }
                     catch
                     {
-                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Av]);
+                        pp = Convert.ToDouble((Tag as Dictionary<string, object>)[Common.Constant.Page]);
                     }
 
                     var p = new Mode.BilibiliPInfo()

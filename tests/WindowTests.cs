@@ -109,7 +109,7 @@ public class WindowTests
     {
         using (var form = Open())
         {
-            var episode = new Dictionary<string, object> { { Constant.Aid, 10001 }, { Constant.Av, 1 }, { Constant.Pname, "第1话" } };
+            var episode = new Dictionary<string, object> { { Constant.Aid, 10001 }, { Constant.Page, 1 }, { Constant.Pname, "第1话" } };
             typeof(Main.MainForm).GetMethod("ShowParts", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(form, new object[] { "番剧", new[] { Tuple.Create((object)episode, "第1话") } });
             var downloading = Find(form, "FlowLayout_Downloing");
