@@ -403,7 +403,7 @@ namespace Control
             // Tag must be a BilibiliPInfo at this point; if the lookup above failed, this throws
             // on the worker thread, because this method has no catch.
             var MyMp3 = Dal.Mp3Service.GetMp3Url((Tag as Mode.BilibiliPInfo).Cid);
-            (Tag as Mode.BilibiliPInfo).Mp3Url = MyMp3.Data.ToString();
+            (Tag as Mode.BilibiliPInfo).Mp3Url = MyMp3.Data;
             // IsMp4 is always true here, whatever value sits at index 1 of the list.
             UiUpdateHandler b = () => XmlClick(sender, true, type, image);
             Invoke(b);
